@@ -279,7 +279,7 @@ namespace Matahari
                 cbSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SCROLLINFO)),
                 fMask = 0x17 // SIF_ALL
             };
-            if (!GetScrollInfo(Box.Handle, 1 /*SB_VERT*/, ref si)) return false;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT || !GetScrollInfo(Box.Handle, 1 /*SB_VERT*/, ref si)) return false;
             // Returns false when there is nothing more to scroll, so the caller can move on to the
             // next article.
             if (si.nMax <= 0 || si.nPos + si.nPage > si.nMax) return false;

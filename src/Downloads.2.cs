@@ -425,7 +425,7 @@ namespace Matahari
                 System.IO.File.Move(partial, outPath); partial = null;
                 Util.MarkOfTheWeb(outPath, "news:" + j.Groups.Split(',').FirstOrDefault());
                 j.OutPath = outPath;
-                j.State = j.Missing > 0 ? DlState.Incomplete : (crcBad || j.Damaged > 0) ? DlState.Damaged : DlState.Completed;
+                j.State = j.Missing > 0 ? DlState.Incomplete : (crcBad || j.Damaged > 0) ? DlState.Corrupt : DlState.Completed;
                 j.Error = j.State == DlState.Completed ? "" : (j.State == DlState.Incomplete ? string.Format(Lang.T("dl_savedgaps"), j.Missing) : Lang.T(crcBad ? "dl_crcbad" : "dl_damaged"));
                 Save(j);
                 if (j.State == DlState.Completed)

@@ -59,6 +59,6 @@ namespace Matahari
 		/// segments it is 0 rather than a division by zero.
 		/// </summary>
 		public double Progress { get { return Segments.Count > 0 ? (double)Segments.Count(s => s.State != 0) / Segments.Count : 0; } }
-		public bool Active { get { return State == DlState.Waiting || State == DlState.Running; } }
+		public bool Active { get { return State == DlState.Queued || State == DlState.Running; } }
 	}
 }

@@ -162,7 +162,7 @@ namespace Matahari
         {
             // Before the handle exists there is no scrollbar to update. OnHandleCreated calls this
             // again.
-            if (!IsHandleCreated) return;
+            if (!IsHandleCreated || Environment.OSVersion.Platform != PlatformID.Win32NT) return;   // no user32 elsewhere
             SCROLLINFO si = new SCROLLINFO();
             si.cbSize = Marshal.SizeOf(typeof(SCROLLINFO));
             // DISABLENOSCROLL keeps the bar visible but disabled when every row fits, instead of

@@ -112,7 +112,7 @@ namespace Matahari
                 // activating it would give the guide the focus over the
                 // dialog.  Such a window is closed and opened again in the
                 // same place instead.
-                if (inst.IsHandleCreated && !IsWindowEnabled(inst.Handle))
+                if (inst.IsHandleCreated && Environment.OSVersion.Platform == PlatformID.Win32NT && !IsWindowEnabled(inst.Handle))
                 {
                     // When the window is minimized or maximized, its normal size is taken from
                     // RestoreBounds, so the new window opens at its restored size.

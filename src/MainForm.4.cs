@@ -193,16 +193,16 @@ namespace Matahari
         #endregion
         #region Menus
 
-        private ToolStripMenuItem MI(string key, Action act, Keys sc = Keys.None, string keyText = null, string icon = null, Func<bool> en = null, Func<bool> chk = null)
+        private ToolStripMenuItem MI(string name, Action act, Keys sc = Keys.None, string key = null, string icon = null, Func<bool> enabled = null, Func<bool> state = null)
         {
-            var m = new ToolStripMenuItem(key == null ? "" : Lang.T(key));
+            var m = new ToolStripMenuItem(name == null ? "" : Lang.T(name));
             if (act != null) m.Click += (s, e) => act();
             if (sc != Keys.None) { m.ShortcutKeys = sc; m.ShowShortcutKeys = true; }
-            if (keyText != null) m.ShortcutKeyDisplayString = keyText;
+            if (key != null) m.ShortcutKeyDisplayString = key;
             if (icon != null) m.Image = Icons.Get(icon, Theme.IconSize);
             // Only items with enabled or checked callbacks are tracked; UpdateMenuStates
             // re-evaluates them each time a top menu opens.
-            if (en != null || chk != null) menuStates.Add(new MenuState { Item = m, Enabled = en, Checked = chk });
+            if (enabled != null || state != null) menuStates.Add(new MenuState { Item = m, Enabled = enabled, Checked = state });
             return m;
         }
 
@@ -222,6 +222,20 @@ namespace Matahari
         }
 
         private static ToolStripSeparator Sep() { return new ToolStripSeparator(); }
+
+        private ToolStripButton TB(string icon, string key, Action act)
+        {
+            var b = new ToolStripButton(null, Icons.Get(icon, Theme.ToolIconSize)) { ToolTipText = Lang.Title(Lang.T(key)), DisplayStyle = ToolStripItemDisplayStyle.Image };
+            b.Click += (s, e) => act();
+            return b;
+        }
+
+        private static ContextMenuStrip Themed(ToolStripItem[] items)
+        {
+            var m = new ContextMenuStrip { Renderer = Theme.Renderer, BackColor = Theme.P.Face, Font = Theme.UiFont };
+            m.Items.AddRange(items);
+            return m;
+        }
 
         private void UpdateMenuStates()
         {

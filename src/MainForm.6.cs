@@ -42,7 +42,7 @@ namespace Matahari
             tool.Items.Add(TB("mark", "m_markretrieve", () => ToggleFlag(AF.Marked)));
             tool.Items.Add(TB("cross", "m_delete", DeleteSelected));
             tool.Items.Add(Sep());
-            tool.Items.Add(TB("left", "m_back", () => Navigate(-1)));
+            tool.Items.Add(TB("left", "m_back", () => GoHistory(-1)));
             tool.Items.Add(TB("nextunread", "m_nextunread", NextUnread));
             tool.Items.Add(TB("find", "m_find", () => ShowSearch()));
             tool.Items.Add(Sep());
@@ -141,8 +141,8 @@ namespace Matahari
                 Sep(),
                 MI("m_followup", FollowUp, icon: "followup", enabled: HasSel),
                 MI("m_rot13", Rot13, enabled: HasShown),
-                MI("m_hidequoted", CmdToggleHideQuoted, check: () => Cfg.HideQuoted),
-                MI("m_raw", CmdToggleRaw, check: () => body.Raw),
+                MI("m_hidequoted", CmdToggleHideQuoted, state: () => Cfg.HideQuoted),
+                MI("m_raw", CmdToggleRaw, state: () => body.Raw),
                 Sep(),
                 MI("m_save", SaveMessage, icon: "save", enabled: HasShown),
             });
@@ -568,7 +568,7 @@ namespace Matahari
             f.Show(this);
         }
 
-        void ShowOptions(int page)
+        void ShowOptions(int page = 0)
         {
             using (OptionsDialog dlg = new OptionsDialog(page))
             {

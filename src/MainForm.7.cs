@@ -318,7 +318,7 @@ namespace Matahari
             var dlg = new TaskManagerForm(this, true);
             dlg.Show(this);
         }
-        public void ImportNzb(string path)
+        public void ImportNzb(string path = null)
         {
             if (path == null)
             {

@@ -319,7 +319,7 @@ namespace Matahari
 				}
 				if (read && a.Is(AF.Cross)) CrossPosts.MarkRead(a.MsgId);
 			}
-			if (any) Changed(rebuild && Cfg.Show != ShowMode.All);
+			if (any) Changed(rebuild && Cfg.Show != ShowFilter.All);
 		}
 
 		void MarkAllGroupsRead()

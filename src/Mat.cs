@@ -252,6 +252,35 @@ namespace Matahari {
     readonly Func<Rule, string> preview;
     readonly Action applyNow;
 
+    public RulesForm(Func<Rule, string> preview, Action applyNow, Rule newRule) :
+        base(Lang.T("dlg_rules"), W, H) {
+      this.preview = preview; this.applyNow = applyNow;
+      work = Rules.All.Select(x => x.Clone()).ToList();
+      grid = new GridList { Location = new Point(D(10), D(10)), Size = new Size(D(W - 120), D(H - 54)),
+                            MultiSelect = false, ShowZoom = false, Font = Theme.UiFont };
+      grid.Columns.Add(new GridColumn { Key = "on", Text = "", Width = D(24) });
+      grid.Columns.Add(new GridColumn { Key = "name", Text = Lang.T("col_rulename"), Stretch = true });
+      grid.Columns.Add(new GridColumn { Key = "groups", Text = Lang.T("col_rulegroups"), Width = D(140) });
+      grid.Columns.Add(new GridColumn { Key = "action", Text = Lang.T("col_ruleaction"), Width = D(120) });
+      grid.PaintCell = PaintRow;
+      grid.RowActivated += (s, row) => Edit();
+      grid.RowMouseDown += (s, e) => { if (grid.ColumnAt(e.X)?.Key == "on") Toggle(); };
+      grid.KeyDown += (s, e) => { if (e.KeyCode == Keys.Space) { Toggle(); e.Handled = true; } };
+      Controls.Add(grid);
+      int x = W - 100, y = 10;
+      BT(Lang.T("btn_new"), x, y, 90).Click += (s, e) => New();
+      BT(Lang.T("btn_edit"), x, y += 28, 90).Click += (s, e) => Edit();
+      BT(Lang.T("btn_delete"), x, y += 28, 90).Click += (s, e) => Delete();
+      BT(Lang.T("btn_up"), x, y += 40, 90).Click += (s, e) => MoveRule(-1);
+      BT(Lang.T("btn_down"), x, y += 28, 90).Click += (s, e) => MoveRule(1);
+      // Apply now saves the list first, so it runs the rules as shown here.
+      BT(Lang.T("btn_applynow"), x, y += 40, 90).Click += (s, e) => { Commit(); applyNow?.Invoke(); };
+      OkCancel(W, H);
+      Reload();
+      if (newRule != null)
+        Shown += (s, e) => { if (EditRule(newRule)) { work.Add(newRule); Reload(); grid.FocusedRow = work.Count - 1; } };
+    }
+
     void Reload() { grid.RowCount = work.Count; grid.Invalidate(); }
     Rule Sel { get { return grid.FocusedRow < 0 || grid.FocusedRow >= work.Count ?
         null : work[grid.FocusedRow]; } }

@@ -50,9 +50,9 @@ namespace Matahari {
                 // An open menu title shows raised, a hovered one sunken; the raised check comes
                 // first so an open title that is also selected still reads as open.
                 if (e.Item is ToolStripMenuItem mi && mi.DropDown.Visible)
-                    Theme.Thin(g, r, sunken: false);
+                    Theme.Thin(g, r, raised: true);
                 else if (e.Item.Selected)
-                    Theme.Thin(g, r, sunken: true);
+                    Theme.Thin(g, r, raised: false);
             }
         }
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e) {
@@ -97,8 +97,8 @@ namespace Matahari {
                     g.FillRectangle(hb, r);
             // Disabled buttons get no hover or press bevel, only the checked dither.
             if (!e.Item.Enabled) return;
-            if (e.Item.Pressed || chk) Theme.Thin(g, r, sunken: false);
-            else if (e.Item.Selected) Theme.Thin(g, r, sunken: true);
+            if (e.Item.Pressed || chk) Theme.Thin(g, r, raised: true);
+            else if (e.Item.Selected) Theme.Thin(g, r, raised: false);
         }
         protected override void OnRenderDropDownButtonBackground(ToolStripItemRenderEventArgs e)
             => OnRenderButtonBackground(e);
@@ -148,7 +148,7 @@ namespace Matahari {
                 // Shrinking by one pixel top and bottom keeps adjacent panel bevels from touching
                 // the strip edge.
                 r.Inflate(0, -1);
-                Theme.Thin(e.Graphics, r, sunken: false);
+                Theme.Thin(e.Graphics, r, raised: true);
             }
         }
         protected override void OnRenderStatusStripSizingGrip(ToolStripRenderEventArgs e) {
@@ -176,7 +176,7 @@ namespace Matahari {
 [Flags] public enum AF : int {
     None = 0, Read = 1 << 0, Watch = 1 << 1, Ignore = 1 << 2, Keep = 1 << 3,
     Marked = 1 << 4, HasBody = 1 << 5, Mine = 1 << 6, Expanded = 1 << 7,
-    Unavailable = 1 << 8, Cross = 1 << 9, Highlight = 1 << 10,
+    Unavailable = 1 << 8, Cross = 1 << 9, Highlight = 1 << 10, Retrieving = 1 << 11,
 }
 /// <summary>
 /// Assembling sits between Running and the end states Completed, Incomplete, Corrupt and Failed.
