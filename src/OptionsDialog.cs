@@ -57,7 +57,7 @@ namespace Matahari {
     void BuildNavigation(Panel p) {
       GroupBox oth = GB(Lang.T("opt_page_nav"), 0, 4, 460, 190, p);
       cSkipRead = CB(Lang.T("opt_skipread"), 12, 22, Cfg.SkipMarksGroupRead, oth, 440);
-      cWatchSkip = CB(Lang.T(""), 12, 46, Cfg.WatchIgnoreSkips, oth, 440);
+      cWatchSkip = CB(Lang.T("opt_watchskip"), 12, 46, Cfg.WatchIgnoreSkips, oth, 440);
       cIgnoreSub = CB(Lang.T("opt_ignoresub"), 12, 70, Cfg.IgnoreSubthread, oth, 440);
       cMarkOld = CB(Lang.T("opt_markold"), 12, 94, Cfg.MarkOldRead, oth, 440);
       cOfflineMark = CB(Lang.T("opt_offlinemark"), 12, 118, Cfg.OfflineMarks, oth, 440);

@@ -54,7 +54,7 @@ namespace Matahari
                 int total = PartsFor(size);
                 for (int p = 1; p <= total; p++)
                 {
-                    string name = "a" + f + "p" + p;
+                    string name = "f" + f + "p" + p;
                     int part = p;
                     string msgId = "<" + name + "." + it.MsgId.Substring(1);
                     list.Add(new Piece { Name = name, MsgId = msgId, Build = () => Part(it, id, msgId, path, size, part, total) });

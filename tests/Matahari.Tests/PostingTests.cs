@@ -65,7 +65,7 @@ namespace Matahari.Tests
             var (outcome, err) = SendAndWait(it, s);
             Assert.Equal(PostOutcome.Posted, outcome);
             var pieces = Posting.Pieces(it, s);
-            Assert.Equal(new[] { "a0p1", "a0p2", "a0p3" }, pieces.Select(p => p.Name));
+            Assert.Equal(new[] { "f0p1", "f0p2", "f0p3" }, pieces.Select(p => p.Name));
             var got = new MemoryStream();
             using (var c = TestEnv.Connect(s))
                 foreach (var p in pieces)
