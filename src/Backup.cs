@@ -26,12 +26,12 @@ namespace Matahari
         /// partial files, folders set aside by earlier restores and a few per-machine files.</summary>
         public static List<string> DataFiles(string dataDir)
         {
-            string root = Path.GetFullPath(dataDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var list = new List<string>();
             foreach (string f in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
             {
                 string rel = f.Substring(root.Length);
-                string top = rel.Split('\\')[0], ext = Path.GetExtension(f).ToLowerInvariant();
+                string top = rel.Split(Path.DirectorySeparatorChar)[0], ext = Path.GetExtension(f).ToLowerInvariant();
                 if (top.StartsWith(SafetyPrefix, StringComparison.OrdinalIgnoreCase)) continue;
                 if (ext == ".exe" || ext == ".dll" || ext == ".config" || ext == ".pdb" ||
                     ext == ".tmp" || ext == ".new" || ext == ".seg" || ext == ".zip") continue;
@@ -93,10 +93,10 @@ namespace Matahari
                         catch (FileNotFoundException) { continue; } // logs rotate between listing and reading
                         if (!withPasswords && rel.Equals("Matahari.ini", StringComparison.OrdinalIgnoreCase))
                             data = System.Text.Encoding.UTF8.GetBytes(StripPasswords(System.Text.Encoding.UTF8.GetString(data)));
-                        var e = arc.CreateEntry(rel.Replace('\\', '/'), CompressionLevel.Optimal);
+                        var e = arc.CreateEntry(rel.Replace(Path.DirectorySeparatorChar, '/'), CompressionLevel.Optimal);
                         e.LastWriteTime = File.GetLastWriteTime(src);
                         using (var os = e.Open()) os.Write(data, 0, data.Length);
-                        using (var ms = new MemoryStream(data)) man.Append(rel.Replace('\\', '/'))
+                        using (var ms = new MemoryStream(data)) man.Append(rel.Replace(Path.DirectorySeparatorChar, '/'))
                             .Append('\t').Append(data.Length).Append('\t').Append(Sha(ms)).Append("\r\n");
                     }
                     using (var w = new StreamWriter(arc.CreateEntry(Manifest).Open(), new UTF8Encoding(false)))
@@ -163,9 +163,9 @@ namespace Matahari
 
         static bool SafeRelative(string name, out string rel)
         {
-            rel = name.Replace('/', '\\');
-            if (rel.Length == 0 || rel.StartsWith("\\") || rel.Contains(":")) return false;
-            return rel.Split('\\').All(p => p.Length > 0 && p != ".." && p != ".");
+            rel = name.Replace('/', Path.DirectorySeparatorChar);
+            if (rel.Length == 0 || rel[0] == Path.DirectorySeparatorChar || rel.Contains(":")) return false;
+            return rel.Split(Path.DirectorySeparatorChar).All(p => p.Length > 0 && p != ".." && p != ".");
         }
 
         // === restore ===
@@ -190,7 +190,7 @@ namespace Matahari
             if (v.Problems.Count > 0)
                 return Lang.T("restore_refused") + "\n" + string.Join("\n", v.Problems.Take(10));
             // Set the current ones aside first rather than overwriting them.
-            string root = Path.GetFullPath(dataDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string aside = Path.Combine(root, SafetyPrefix + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             var set = new List<string>();
             try

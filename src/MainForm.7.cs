@@ -388,7 +388,7 @@ namespace Matahari
         {
             // Trailing separator ensures the containment check below rejects sibling folders that
             // share the prefix, e.g. "C:\out\a" must not accept "C:\out\ab\x".
-            string root = Path.GetFullPath(dest).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(dest).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             int count = 0;
             long total = 0;
             using (var z = ZipFile.OpenRead(zipPath))

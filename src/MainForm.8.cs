@@ -151,7 +151,7 @@ namespace Matahari
                 if (sd.ShowDialog(this) != DialogResult.OK) return;
                 // The backup may not be written inside the data directory. The trailing separator
                 // stops a sibling folder with the same prefix from matching.
-                if (Path.GetFullPath(sd.FileName).StartsWith(Path.GetFullPath(Cfg.DataDir).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                if (Path.GetFullPath(sd.FileName).StartsWith(Path.GetFullPath(Cfg.DataDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 { Dialogs.Error(this, Lang.T("msg_backupinside")); return; }
                 // The default button is No, so passwords go into the backup only when the user
                 // chooses it.
