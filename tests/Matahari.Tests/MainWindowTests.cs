@@ -1,0 +1,139 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Matahari;
+using Xunit;
+
+namespace Matahari.Tests
+{
+    /// <summary>The main window as Program starts it, driven by its own --test steps.</summary>
+    public class MainWindowTests
+    {
+        static ServerConfig Configured(string lang = "en")
+        {
+            TestEnv.NewDataDir();
+            var s = TestEnv.Server();
+            s.Name = "local";
+            Cfg.Language = lang; Cfg.CheckOnStartup = false;
+            Cfg.DefaultIdentity.Email = "me@test.invalid";
+            Cfg.Save();
+            Cfg.Load();
+            Lang.Set(Cfg.Language);
+            return Cfg.Servers[0];
+        }
+
+        static MainForm Open(string script = null)
+        {
+            var ctx = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(ctx);
+            Tasks.Init(ctx);
+            var f = new MainForm();
+            f.Show();
+            if (script != null) f.TestOpen(script);
+            return f;
+        }
+
+        static void Pump(Func<bool> until, int seconds = 30)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!until() && sw.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(20); }
+            Assert.True(until(), "timed out");
+        }
+
+        static void Pump(int ms) { var sw = Stopwatch.StartNew(); while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); } }
+
+        [Fact]
+        public void TheMainWindowOpensWithItsLanguageServersAndGroups()
+        {
+            var s = Configured("it");
+            Cfg.Groups.Add(new GroupInfo { ServerId = s.Id, Name = TestEnv.Group });
+            using (var f = Open())
+            {
+                Assert.Equal(Lang.TIn("it", "m_edit"), f.MainMenuStrip.Items[1].Text);
+                var tree = AllControls(f).OfType<TreeView>().First();
+                Assert.Equal("local", tree.Nodes[0].Text);
+                Assert.Equal(TestEnv.Group, tree.Nodes[0].Nodes[0].Tag is GroupInfo g ? g.Name : null);
+                f.Close();
+            }
+        }
+
+        [Fact]
+        public void TheDirectoryListsTheGroupsAndSubscribingFetchesHeaders()
+        {
+            var s = Configured();
+            TestEnv.PostRaw("it.test.matahari", "Ciao a tutti", "primo");
+            using (var f = Open("dirrefresh"))
+            {
+                var dir = new GroupDirectory(s);
+                Pump(() => { if (!dir.Exists) return false; dir.Load(); return dir.Groups.Count > 0; });
+                Assert.Contains(dir.Groups, e => e.Name == "alt.binaries.test.matahari");
+                foreach (var d in Application.OpenForms.OfType<DirectoryForm>().ToList()) d.Close();
+
+                f.Subscribe(s, "it.test.matahari", 2, 0);
+                var gi = Cfg.Groups.Single(g => g.Name == "it.test.matahari");
+                Pump(() => gi.Total > 0 && !Tasks.Busy);
+                f.Close();
+            }
+            Cfg.Load();
+            Assert.Contains(Cfg.Groups, g => g.Name == "it.test.matahari");
+        }
+
+        [Fact]
+        public void KeysMarkTheFocusedMessageAndTheMarksAreSaved()
+        {
+            var s = Configured();
+            string root = TestEnv.PostRaw("it.test.matahari", "Marks " + Guid.NewGuid().ToString("N"), "root text");
+            var gi = new GroupInfo { ServerId = s.Id, Name = "it.test.matahari" };
+            Cfg.Groups.Add(gi);
+            Cfg.AutoRetrieveBody = false;
+            using (var f = Open("group:it.test.matahari,getnew"))
+            {
+                Pump(() => gi.Total > 0 && !Tasks.Busy);
+                Pump(1500);
+                var store = new GroupStore(s, gi);
+                store.Load(true);
+                int row = Cfg.Threaded ? store.Roots.OrderBy(a => a.Date).ToList().FindIndex(a => a.MsgId == root)
+                                       : store.Articles.OrderBy(a => a.Date).ToList().FindIndex(a => a.MsgId == root);
+                f.TestOpen("select:" + row + ",key:K,key:M");
+                Pump(2500);
+                f.Close();
+            }
+            var again = new GroupStore(s, gi);
+            again.Load();
+            var a = again.ByMsgId[root];
+            Assert.True(a.Is(AF.Keep));
+            Assert.True(a.Is(AF.Marked));
+            Assert.Equal(1, again.Articles.Count(x => x.Is(AF.Keep)));
+        }
+
+        [Fact]
+        public void TheLogWindowShowsTheServerConversation()
+        {
+            var s = Configured();
+            var gi = new GroupInfo { ServerId = s.Id, Name = TestEnv.Group };
+            Cfg.Groups.Add(gi);
+            using (var f = Open("group:" + TestEnv.Group + ",getnew"))
+            {
+                Pump(() => gi.Total > 0 && !Tasks.Busy);
+                f.TestOpen("log");
+                Pump(() => Application.OpenForms.OfType<LogForm>().Any());
+                var log = Application.OpenForms.OfType<LogForm>().Single();
+                Assert.Contains("> GROUP " + TestEnv.Group, AllControls(log).OfType<TextBox>().Single().Text);
+                log.Close();
+                f.Close();
+            }
+        }
+
+        internal static System.Collections.Generic.IEnumerable<Control> AllControls(Control c)
+        {
+            foreach (Control x in c.Controls)
+            {
+                yield return x;
+                foreach (var y in AllControls(x)) yield return y;
+            }
+        }
+    }
+}
