@@ -42,6 +42,8 @@ namespace Matahari
 
             Cfg.Load();
             Lang.Set(Cfg.Language);
+            Theme.SetZoom(Cfg.Zoom);
+            Theme.Set(Cfg.Dark);
             HelpForm.InstallF1();
             var main = new MainForm();
             Tasks.Init(SynchronizationContext.Current);

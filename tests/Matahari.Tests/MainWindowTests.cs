@@ -110,6 +110,40 @@ namespace Matahari.Tests
         }
 
         [Fact]
+        public void AFollowUpWrittenInTheComposeWindowGoesThroughTheOutboxToTheServer()
+        {
+            var s = Configured();
+            string root = TestEnv.PostRaw("it.test.matahari", "Question " + Guid.NewGuid().ToString("N"), "what now?");
+            var gi = new GroupInfo { ServerId = s.Id, Name = "it.test.matahari" };
+            Cfg.Groups.Add(gi);
+            using (var f = Open("group:it.test.matahari,getnew"))
+            {
+                Pump(() => gi.Total > 0 && !Tasks.Busy);
+                Pump(1500);
+                var store = new GroupStore(s, gi);
+                store.Load(true);
+                int row = store.Roots.OrderBy(a => a.Date).ToList().FindIndex(a => a.MsgId == root);
+                f.TestOpen("select:" + row);            // shows the message, retrieving its body
+                Pump(3000);
+                f.TestOpen("followup,type:My own answer,sendlater");
+                Pump(() => Outbox.QueuedCount == 1, 20);
+                var queued = Outbox.All().Single();
+                Assert.Equal(root, queued.References);
+                Assert.Contains("My own answer", queued.Body);
+                f.TestOpen("sendoutbox");
+                Pump(() => Outbox.All().Count == 0, 30);
+                f.Close();
+            }
+            var replies = new System.Collections.Generic.List<Article>();
+            using (var c = TestEnv.Connect(s))
+            {
+                var (n, low, high) = c.Group("it.test.matahari");
+                c.Over(low, high, o => replies.Add(GroupStore.FromOverview(o)));
+            }
+            Assert.Contains(replies, a => a.Refs.Contains(root) && a.Subject.StartsWith("Re: Question"));
+        }
+
+        [Fact]
         public void TheLogWindowShowsTheServerConversation()
         {
             var s = Configured();
