@@ -51,10 +51,15 @@ namespace Matahari
             StartPosition = FormStartPosition.CenterParent;
             text.Font = Theme.Font(Cfg.FixedBodyFont, "Courier New", 9f);
             Controls.Add(text);
-            lock (Tasks.LogLines) text.Text = string.Join("\r\n", Tasks.LogLines) + (Tasks.LogLines.Count > 0 ? "\r\n" : "");
-            Tasks.LogAdded += Add;
             FormClosed += (s, e) => Tasks.LogAdded -= Add;
-            Load += (s, e) => { Theme.Apply(this); text.SelectionStart = text.TextLength; text.ScrollToCaret(); };
+            // The lines so far, then each new one, once the window exists.
+            Load += (s, e) =>
+            {
+                Theme.Apply(this);
+                lock (Tasks.LogLines) text.Text = string.Join("\r\n", Tasks.LogLines) + (Tasks.LogLines.Count > 0 ? "\r\n" : "");
+                text.SelectionStart = text.TextLength; text.ScrollToCaret();
+                Tasks.LogAdded += Add;
+            };
         }
 
         void Add(string line) { if (!IsDisposed) text.AppendText(line + "\r\n"); }
