@@ -541,7 +541,7 @@ namespace Matahari
             ["m_markread"] = new[] { "Mark &read", "Segna come &letto" },
             ["m_markunread"] = new[] { "Mark &unread", "Segna come &non letto" },
             ["m_markthreadread"] = new[] { "Mark &thread read", "Segna &discussione come letta" },
-            ["m_source"] = new[] { "View &source", "Visualizza &sorgente" },
+            ["m_source"] = new[] { "&View source", "&Visualizza sorgente" },
             ["m_tools"] = new[] { "&Tools", "&Strumenti" },
             ["m_options"] = new[] { "&Options...", "&Opzioni..." },
             ["m_servers"] = new[] { "&Servers...", "&Server..." },

@@ -79,5 +79,24 @@ namespace Matahari.Tests
             Assert.Equal(30, g.PurgeReadDays);
             Assert.Equal(60, g.PurgeUnreadDays);
         }
+        [Fact]
+        public void TheRulesListMovesARuleAndSavesTheOrder()
+        {
+            TestEnv.NewDataDir();
+            Rules.All = new System.Collections.Generic.List<Rule> { new Rule { Name = "first" }, new Rule { Name = "second" } };
+            foreach (var r in Rules.All) r.Conds.Add(new RuleCond { Field = RuleField.Subject, Op = RuleOp.Contains, Value = r.Name });
+            bool applied = false;
+            using (var d = Shown(new RulesForm(r => "", () => applied = true, null)))
+            {
+                AllControls(d).OfType<GridList>().Single().FocusedRow = 1;
+                AllControls(d).OfType<Button>().Single(b => b.Text == Lang.T("btn_up")).PerformClick();
+                AllControls(d).OfType<Button>().Single(b => b.Text == Lang.T("btn_applynow")).PerformClick();
+                Assert.True(applied);
+                Ok(d);
+            }
+            Rules.Load();
+            Assert.Equal(new[] { "second", "first" }, Rules.All.Select(r => r.Name));
+            Assert.Equal("second", Rules.All[0].Conds.Single().Value);
+        }
     }
 }
