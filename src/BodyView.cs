@@ -69,6 +69,7 @@ namespace Matahari
             Header.Right1 = Header.Right2 = null;
             Header.Invalidate();
             Attach.SetRows(null);
+            Box.SelectionLength = 0;
             Box.Clear();
         }
 
@@ -78,6 +79,7 @@ namespace Matahari
             RawText = null;
             Attach.SetRows(null);
             SetHeader(a);
+            Box.SelectionLength = 0;
             Box.Clear();
             Box.Rtf = BuildRtf(new[] { Tuple.Create(msg, 5) }, BodyFont);
         }
@@ -110,6 +112,8 @@ namespace Matahari
         public void Render()
         {
             if (Current == null) return;
+            // Mono's box fails when its text is replaced under a selection of several lines.
+            Box.SelectionLength = 0;
             if (Box.WordWrap != Cfg.WordWrap) Box.WordWrap = Cfg.WordWrap;
             var lines = new List<Tuple<string, int>>();
 

@@ -46,7 +46,7 @@ namespace Matahari
                                       Size = new Size(Theme.D(640), Theme.D(480)), MinimizeBox = false })
             {
                 var t = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = !mono, Dock = DockStyle.Fill,
-                                      Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"),
+                                      Text = (text ?? "").Replace("\r\n", "\n").Replace("\r", "\n").Replace("\n", "\r\n"),
                                       Font = mono ? Theme.Font(Cfg.FixedBodyFont, "Courier New", 10f) : Theme.UiFont };
                 var bottom = new Panel { Dock = DockStyle.Bottom, Height = Theme.D(34) };
                 var close = new Button { Text = Lang.T("btn_close"), DialogResult = DialogResult.Cancel, Size = new Size(Theme.D(75), Theme.D(23)),

@@ -12,7 +12,7 @@ namespace Matahari
 
         public DlgBase(string title, int w, int h)
         {
-            Text = title;
+            Text = Lang.Title(title);
             Font = Theme.UiFont;
             AutoScaleMode = AutoScaleMode.None;
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -72,6 +72,8 @@ namespace Matahari
         {
             var n = new NumericUpDown { Location = new Point(D(x), D(y)), Width = D(w), Minimum = min, Maximum = max,
                                         Value = Math.Max(min, Math.Min(max, value)) };
+            // Mono may leave a typed number unread; it is taken when the field is left.
+            n.Validating += (s, e) => { if (decimal.TryParse(n.Text, out var v)) n.Value = Math.Max(n.Minimum, Math.Min(n.Maximum, v)); };
             return (NumericUpDown)Put(n, parent);
         }
 

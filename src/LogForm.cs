@@ -9,7 +9,7 @@ namespace Matahari
 
         public LogForm()
         {
-            Text = Lang.T("m_log");
+            Text = Lang.Title(Lang.T("m_log"));
             Font = Theme.UiFont; AutoScaleMode = AutoScaleMode.None;
             Icon = Icons.AppIcon;
             Size = new System.Drawing.Size(Theme.D(640), Theme.D(400));

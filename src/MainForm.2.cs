@@ -93,8 +93,8 @@ namespace Matahari {
             Controls.Add(menu);
             Controls.Add(status);
             MainMenuStrip = menu;
-            ApplyLayout();
             RestoreWindow();
+            ApplyLayout();
 
             Theme.Changed += OnThemeChanged;
             Tasks.StatusChanged += UpdateStatus;
@@ -353,18 +353,20 @@ namespace Matahari {
         /// previous term exists, the prompt is skipped.
         /// </summary>
         private void Find(bool again) {
+            bool inBody = body.Box.Focused;
             if (!again || lastFind.Length == 0) {
                 var input = Dialogs.InputBox(this, Lang.T("dlg_find"), Lang.T("prompt_find"), lastFind, false);
                 if (string.IsNullOrEmpty(input)) return;
                 lastFind = input;
             }
-            if (body.Box.Focused) {
+            if (inBody) {
                 // Searching starts just after the current selection, so repeating the search moves
                 // to the next hit. It then wraps to the start of the text.
                 int from = body.Box.SelectionStart + body.Box.SelectionLength;
                 int at = body.Box.Find(lastFind, from, RichTextBoxFinds.None);
                 if (at < 0) at = body.Box.Find(lastFind, 0, RichTextBoxFinds.None);
                 if (at < 0) SetMessage(string.Format(Lang.T("msg_notfound"), lastFind));
+                else { body.Box.Select(at, lastFind.Length); body.Box.Focus(); }
                 return;
             }
             int focused = list.FocusedRow;

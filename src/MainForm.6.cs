@@ -78,6 +78,7 @@ namespace Matahari
             // changes.
             UpdateStatus();
             UpdateDownloadStatus();
+            UpdateCounts();
         }
 
         private void BuildContextMenus()

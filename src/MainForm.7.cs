@@ -439,7 +439,7 @@ namespace Matahari
             if (par == null) return;
             this.RunBackground(Lang.T("task_par2verify"),
                 () => Par2.Report(Par2.Verify(par)),
-                r => Dialogs.ShowText(owner, Lang.T("m_par2verify") + " - " + Path.GetFileName(par), r));
+                r => Dialogs.ShowText(owner, Lang.Title(Lang.T("m_par2verify")) + " - " + Path.GetFileName(par), r));
         }
         public void Par2Repair(string path, IWin32Window owner)
         {
@@ -451,7 +451,7 @@ namespace Matahari
             if (!Dialogs.Confirm(this, string.Format(Lang.T("confirm_par2repair"), Path.GetFileName(Cfg.Par2Path), Path.GetDirectoryName(par)))) return;
             this.RunBackground(Lang.T("task_par2repair"),
                 () => Par2.Repair(par, Cfg.Par2Path),
-                r => Dialogs.ShowText(owner, Lang.T("m_par2repair"), r));
+                r => Dialogs.ShowText(owner, Lang.Title(Lang.T("m_par2repair")), r));
         }
         private string AskPar2()
         {

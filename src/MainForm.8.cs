@@ -177,7 +177,7 @@ namespace Matahari
                 {
                     if (s.Problems.Count > 0)
                     {
-                        Dialogs.ShowText(this, Lang.T("m_restore"), Lang.T("restore_refused") + "\r\n\r\n" + string.Join("\r\n", s.Problems), true);
+                        Dialogs.ShowText(this, Lang.Title(Lang.T("m_restore")), Lang.T("restore_refused") + "\r\n\r\n" + string.Join("\r\n", s.Problems), true);
                         return;
                     }
                     if (!Dialogs.Confirm(this, string.Format(Lang.T("confirm_restore"), s.Date, s.Version, s.Files, Util.FormatSize(s.Bytes))))
@@ -260,7 +260,7 @@ namespace Matahari
                 SetMessage(Lang.T("verify_repaired"));
             }
             else if (repair.Count == 0)
-                Dialogs.ShowText(this, Lang.T("m_verify"), Lang.T("verify_problems") + "\r\n\r\n" + report + "\r\n" + Lang.T("verify_fixedonload"), true);
+                Dialogs.ShowText(this, Lang.Title(Lang.T("m_verify")), Lang.T("verify_problems") + "\r\n\r\n" + report + "\r\n" + Lang.T("verify_fixedonload"), true);
         }
 
         private void ExportEml()

@@ -415,9 +415,10 @@ namespace Matahari
 					if (on && flag == AF.Watch && !a.Is(AF.HasBody) && !a.Is(AF.Read)) a.Set(AF.Marked, true);
 				}
 			}
-			Changed(true);
-			if (on && Cfg.WatchIgnoreSkips && (flag == AF.Ignore || wasUnread && !focused.Is(AF.HasBody)))
-				NextUnread();
+			bool skip = on && Cfg.WatchIgnoreSkips && (flag == AF.Ignore || wasUnread && !focused.Is(AF.HasBody));
+			// The next unread is looked for from the focused row before the rebuild drops it.
+			Changed(!skip);
+			if (skip) { NextUnread(); BuildRows(true); }
 		}
 
 		void ShowFullThread()

@@ -45,6 +45,20 @@ namespace Matahari.Tests
 
         static void Pump(int ms) { var sw = Stopwatch.StartNew(); while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); } }
 
+        /// <summary>Opens the main window on the group, gets its new headers and selects the thread of msgId.</summary>
+        static MainForm OpenAt(ServerConfig s, GroupInfo gi, string msgId)
+        {
+            Cfg.Groups.Add(gi);
+            var f = Open("group:" + gi.Name + ",getnew");
+            Pump(() => gi.Total > 0 && !Tasks.Busy);
+            Pump(1500);
+            var store = new GroupStore(s, gi);
+            store.Load(true);
+            f.TestOpen("select:" + store.Roots.OrderBy(a => a.Date).ThenBy(a => a.Num).ToList().FindIndex(a => a.MsgId == msgId));
+            Pump(3000);
+            return f;
+        }
+
         [Fact]
         public void TheMainWindowOpensWithItsLanguageServersAndGroups()
         {
@@ -57,6 +71,28 @@ namespace Matahari.Tests
                 Assert.Equal("local", tree.Nodes[0].Text);
                 Assert.Equal(TestEnv.Group, tree.Nodes[0].Nodes[0].Tag is GroupInfo g ? g.Name : null);
                 f.Close();
+            }
+        }
+
+        [Fact]
+        public void NoTwoItemsOfAMenuShareAnAccessKeyInEitherLanguage()
+        {
+            foreach (var lang in new[] { "en", "it" })
+            {
+                Configured(lang);
+                using (var f = Open())
+                {
+                    var menus = AllControls(f).Where(c => c.ContextMenuStrip != null).Select(c => c.ContextMenuStrip.Items).ToList();
+                    menus.Add(f.MainMenuStrip.Items);
+                    for (int i = 0; i < menus.Count; i++)
+                    {
+                        var items = menus[i].OfType<ToolStripMenuItem>().ToList();
+                        menus.AddRange(items.Where(m => m.DropDownItems.Count > 0).Select(m => m.DropDownItems));
+                        var keys = items.Select(m => m.Text ?? "").Where(t => t.Contains("&")).Select(t => char.ToLowerInvariant(t[t.IndexOf('&') + 1])).ToList();
+                        Assert.True(keys.Count == keys.Distinct().Count(), lang + ": " + string.Join(" | ", items.Select(m => m.Text)));
+                    }
+                    f.Close();
+                }
             }
         }
 
@@ -87,17 +123,10 @@ namespace Matahari.Tests
             var s = Configured();
             string root = TestEnv.PostRaw("it.test.matahari", "Marks " + Guid.NewGuid().ToString("N"), "root text");
             var gi = new GroupInfo { ServerId = s.Id, Name = "it.test.matahari" };
-            Cfg.Groups.Add(gi);
             Cfg.AutoRetrieveBody = false;
-            using (var f = Open("group:it.test.matahari,getnew"))
+            using (var f = OpenAt(s, gi, root))
             {
-                Pump(() => gi.Total > 0 && !Tasks.Busy);
-                Pump(1500);
-                var store = new GroupStore(s, gi);
-                store.Load(true);
-                int row = Cfg.Threaded ? store.Roots.OrderBy(a => a.Date).ToList().FindIndex(a => a.MsgId == root)
-                                       : store.Articles.OrderBy(a => a.Date).ToList().FindIndex(a => a.MsgId == root);
-                f.TestOpen("select:" + row + ",key:K,key:M");
+                f.TestOpen("key:K,key:M");
                 Pump(2500);
                 f.Close();
             }
@@ -110,21 +139,52 @@ namespace Matahari.Tests
         }
 
         [Fact]
+        public void IgnoringAMessageMovesOnToTheNextUnreadOne()
+        {
+            var s = Configured();
+            string tag = Guid.NewGuid().ToString("N");
+            var ids = new[] { "A", "B", "C" }.Select(x => TestEnv.PostRaw("it.test.matahari", x + " " + tag, "text " + x)).ToArray();
+            var gi = new GroupInfo { ServerId = s.Id, Name = "it.test.matahari" };
+            using (var f = OpenAt(s, gi, ids[1]))
+            {
+                f.TestOpen("key:I");
+                Pump(3000);
+                f.Close();
+            }
+            var again = new GroupStore(s, gi);
+            again.Load();
+            Assert.True(again.ByMsgId[ids[1]].Is(AF.Ignore));
+            Assert.True(again.ByMsgId[ids[2]].Is(AF.Read));
+            Assert.False(again.ByMsgId[ids[0]].Is(AF.Read));
+        }
+
+        [Fact]
+        public void TheBodyIsShownAgainWhileSeveralOfItsLinesAreSelected()
+        {
+            var s = Configured();
+            string id = TestEnv.PostRaw("it.test.matahari", "Long " + Guid.NewGuid().ToString("N"),
+                string.Join("\r\n", Enumerable.Range(1, 80).Select(i => (i < 8 ? "> quoted " : "line ") + i)));
+            using (var f = OpenAt(s, new GroupInfo { ServerId = s.Id, Name = "it.test.matahari" }, id))
+            {
+                var box = AllControls(f).OfType<RichTextBox>().Single();
+                Assert.Contains("line 80", box.Text);
+                box.Focus();
+                box.SelectAll();
+                f.TestOpen("key:H");
+                Pump(1500);
+                Assert.Contains("Message-ID: " + id, box.Text);
+                f.Close();
+            }
+        }
+
+        [Fact]
         public void AFollowUpWrittenInTheComposeWindowGoesThroughTheOutboxToTheServer()
         {
             var s = Configured();
             string root = TestEnv.PostRaw("it.test.matahari", "Question " + Guid.NewGuid().ToString("N"), "what now?");
             var gi = new GroupInfo { ServerId = s.Id, Name = "it.test.matahari" };
-            Cfg.Groups.Add(gi);
-            using (var f = Open("group:it.test.matahari,getnew"))
+            using (var f = OpenAt(s, gi, root))     // shows the message, retrieving its body
             {
-                Pump(() => gi.Total > 0 && !Tasks.Busy);
-                Pump(1500);
-                var store = new GroupStore(s, gi);
-                store.Load(true);
-                int row = store.Roots.OrderBy(a => a.Date).ToList().FindIndex(a => a.MsgId == root);
-                f.TestOpen("select:" + row);            // shows the message, retrieving its body
-                Pump(3000);
                 f.TestOpen("followup,type:My own answer,sendlater");
                 Pump(() => Outbox.QueuedCount == 1, 20);
                 var queued = Outbox.All().Single();
@@ -147,6 +207,7 @@ namespace Matahari.Tests
         public void TheLogWindowShowsTheServerConversation()
         {
             var s = Configured();
+            TestEnv.PostRaw(TestEnv.Group, "For the log", "logged");
             var gi = new GroupInfo { ServerId = s.Id, Name = TestEnv.Group };
             Cfg.Groups.Add(gi);
             using (var f = Open("group:" + TestEnv.Group + ",getnew"))
