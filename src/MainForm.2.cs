@@ -134,6 +134,8 @@ namespace Matahari {
         protected override void OnShown(EventArgs e) {
             base.OnShown(e);
             Theme.TitleBar(this);
+            // The group tree starts with the focus, as the first pane in tab order.
+            ActiveControl = tree;
             if (!Cfg.IsConfigured) {
                 // Deferred so the wizard opens after the main window has finished showing.
                 BeginInvoke(new Action(RunWizard));

@@ -70,6 +70,8 @@ namespace Matahari.Tests
                 var tree = AllControls(f).OfType<TreeView>().First();
                 Assert.Equal("local", tree.Nodes[0].Text);
                 Assert.Equal(TestEnv.Group, tree.Nodes[0].Nodes[0].Tag is GroupInfo g ? g.Name : null);
+                Pump(1000);
+                Assert.Same(tree, f.ActiveControl);
                 f.Close();
             }
         }
