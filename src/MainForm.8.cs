@@ -243,7 +243,7 @@ namespace Matahari
                 // An outbox file counts as stuck when it cannot be read.
                 foreach (string f in Directory.GetFiles(Path.Combine(Cfg.DataDir, "outbox"), "*.txt"))
                     try { File.ReadAllText(f); } catch { stuck++; }
-                if (stuck > 0) report.AppendLine(Lang.T("m_outbox") + ": " + stuck + " " + Lang.T("verify_unreadable"));
+                if (stuck > 0) report.AppendLine(Lang.Title(Lang.T("m_outbox")) + ": " + stuck + " " + Lang.T("verify_unreadable"));
             }
             finally { Cursor = Cursors.Default; }
             if (report.Length == 0)
