@@ -193,6 +193,7 @@ namespace Matahari
             string root = Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string aside = Path.Combine(root, SafetyPrefix + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
             var set = new List<string>();
+            bool extracting = false;
             try
             {
                 foreach (string rel in DataFiles(dataDir))
@@ -202,6 +203,7 @@ namespace Matahari
                     File.Move(Path.Combine(root, rel), dest);
                     set.Add(rel);
                 }
+                extracting = true;
                 using (var arc = ZipFile.OpenRead(zip))
                     foreach (var e in arc.Entries)
                     {
@@ -218,10 +220,11 @@ namespace Matahari
             }
             catch (Exception ex)
             {
-                // Put the old set back rather than leaving a half-restored folder.
+                // Put the old set back rather than leaving a half-restored folder. Until extraction
+                // starts the files still in place are originals, so only restored ones are deleted.
                 try
                 {
-                    foreach (string rel in DataFiles(dataDir)) try { File.Delete(Path.Combine(root, rel)); } catch { }
+                    if (extracting) foreach (string rel in DataFiles(dataDir)) try { File.Delete(Path.Combine(root, rel)); } catch { }
                     foreach (string rel in set) { string d = Path.Combine(root, rel); Directory.CreateDirectory(Path.GetDirectoryName(d)); File.Move(Path.Combine(aside, rel), d); }
                     try { Directory.Delete(aside, true); } catch { }
                     return Lang.T("restore_failed") + "\n" + ex.Message;

@@ -250,10 +250,17 @@ namespace Matahari
                 && i.Email.Trim().Equals(addr.Trim(), StringComparison.OrdinalIgnoreCase));
         }
         /// <summary>
-        /// The id is the prefix plus the current UTC ticks in hex, so it depends only on the time
-        /// of the call.
+        /// The id is the prefix plus the current UTC ticks in hex, made unique by UniqueTicks.
         /// </summary>
-        public static string NewId(string prefix) { return prefix + DateTime.UtcNow.Ticks.ToString("x"); }
+        public static string NewId(string prefix) { return prefix + UniqueTicks().ToString("x"); }
+
+        static long lastTicks;
+        static readonly object ticksSync = new object();
+        /// <summary>
+        /// The current UTC ticks, or one past the last value handed out when the clock has not
+        /// moved on since, so two ids or names made within one tick still differ.
+        /// </summary>
+        public static long UniqueTicks() { lock (ticksSync) return lastTicks = Math.Max(DateTime.UtcNow.Ticks, lastTicks + 1); }
 
         public static bool IsConfigured { get { return Servers.Count > 0; } }
 
@@ -467,12 +474,12 @@ namespace Matahari
                 Ini.Set(S, "Sort", g.Sort); Ini.Set(S, "SortDesc", g.SortDesc); Ini.Set(S, "Identity", g.IdentityId);
             }
 
-            // Any exception from writing the file is swallowed here, so callers never see a failed
-            // save.
-            try { Ini.Save(IniPath); } catch { }
+            // An exception from writing the file reaches the caller, so a failed save is not taken
+            // for a done one.
+            Ini.Save(IniPath);
         }
 
-        public static string NewServerId() { return "s" + DateTime.UtcNow.Ticks.ToString("x"); }
+        public static string NewServerId() { return "s" + UniqueTicks().ToString("x"); }
 
         public static ServerConfig Server(string id)
         {

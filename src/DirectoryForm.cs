@@ -235,6 +235,8 @@ namespace Matahari
 						dir.Save();
 						s.GroupListDate = started;
 						Cfg.Save();
+						// The merged list is saved even when the window has closed meanwhile.
+						if (IsDisposed) return;
 						// Setting Checked raises CheckedChanged, which already filters. The
 						// explicit call below covers the case where the box was already ticked.
 						cNew.Checked = true;

@@ -136,6 +136,8 @@ namespace Matahari
                 sb.Append(k).Append('=').Append(Convert.ToString(v, CultureInfo.InvariantCulture).Replace("\r", " ").Replace("\n", " ")).Append("\r\n");
             lock (sync)
             {
+                // A removed job keeps no file, even when a worker still finishes one of its pieces.
+                if (!Jobs.Contains(j)) return;
                 W("Name", j.Name); W("Server", j.ServerId); W("Groups", j.Groups);
                 W("State", j.State); W("Error", j.Error); W("Out", j.OutPath);
                 W("Size", j.Size); if (j.FileCrc.HasValue) W("Crc", j.FileCrc.Value.ToString("x8"));
@@ -281,8 +283,9 @@ namespace Matahari
                     // Out of space: more connections fetching into the same full disk achieve
                     // nothing. Put everything back, say so once, and stop until the user acts.
                     seg.Busy = false;
-                    foreach (DownloadJob jj in Jobs.Where(x => x.Active))
-                    { jj.State = DlState.Paused; jj.Error = Lang.T("err_diskfull"); Save(jj); }
+                    lock (sync)
+                        foreach (DownloadJob jj in Jobs.Where(x => x.Active))
+                        { jj.State = DlState.Paused; jj.Error = Lang.T("err_diskfull"); Save(jj); }
                     Notify(); break;
                 }
                 catch (NntpException e) when (e.Code != 400 && e.Code != 480 && e.Code != 502 && e.Code != 503)
@@ -381,7 +384,8 @@ namespace Matahari
             {
                 string folder = Cfg.DownloadFolder;
                 Directory.CreateDirectory(folder);
-                var segs = j.Segments.Where(s => s.State == 1 || s.State == 3).OrderBy(s => s.Number).ToList();
+                // A segment the server refused (state 3 without a file) has nothing to place.
+                var segs = j.Segments.Where(s => s.State == 1 || s.State == 3 && File.Exists(j.SegPath(s))).OrderBy(s => s.Number).ToList();
                 // Offsets are used only when every piece has a yEnc Begin and the total size is
                 // known; Begin is 1-based.
                 bool byBegin = segs.All(s => s.Begin > 0) && j.Size > 0;

@@ -58,6 +58,8 @@ namespace Matahari
                 // row, or to -1 when the list becomes empty.
                 Selected.RemoveWhere(i => i >= rowCount);
                 if (focus >= rowCount) focus = rowCount - 1;
+                // The Shift anchor is kept inside the list the same way.
+                if (anchor >= rowCount) anchor = rowCount - 1;
                 ClampTop(); UpdateScroll(); Invalidate();
             }
         }

@@ -286,9 +286,9 @@ namespace Matahari {
                 foreach (var sub in Mime.Wrap(body, Math.Max(20, w - prefix.Length)).TrimEnd('\n').Split('\n'))
                     sb.Append(prefix).Append(sub).Append("\r\n");
             }
-            // Trailing blank quoted lines and stray '>' characters are trimmed off the end, so the
-            // reply doesn't finish with a column of empty quote markers.
-            return sb.ToString().TrimEnd('\r', '\n', '>', ' ');
+            // Trailing blank quoted lines are trimmed off the end, so the reply doesn't finish with
+            // a column of empty quote markers; a '>' that ends the last quoted text stays.
+            return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), @"(\r\n[> ]*)+$", "");
         }
 
         /// <summary>
@@ -556,7 +556,8 @@ namespace Matahari {
 
         /// <summary>
         /// A failing store is logged and skipped so the remaining stores and the config still get
-        /// saved. Purging on exit only applies to groups that have a purge age set.
+        /// saved; a failing config is logged the same way. Purging on exit only applies to groups
+        /// that have a purge age set.
         /// </summary>
         private void SaveAll(bool exiting) {
             foreach (var st in stores.Values) {
@@ -569,7 +570,11 @@ namespace Matahari {
                 }
             }
             if (exiting) SaveWindow();
-            Cfg.Save();
+            try {
+                Cfg.Save();
+            } catch (Exception ex) {
+                Tasks.Log("save settings: " + ex.Message);
+            }
         }
 
         private void SetMessage(string s) {

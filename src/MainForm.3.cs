@@ -186,6 +186,8 @@ namespace Matahari
         {
             string selKey = (tree.SelectedNode?.Tag as GroupInfo)?.Key;
             tree.BeginUpdate();
+            // The server nodes' bold fonts go with them.
+            foreach (TreeNode n in tree.Nodes) n.NodeFont?.Dispose();
             tree.Nodes.Clear();
             TreeNode sel = null;
             foreach (var s in Cfg.Servers)

@@ -266,6 +266,8 @@ namespace Matahari
                 mi.Click += (s, e) => SetFilter(ff);
                 cm.Items.Add(mi);
             }
+            // Let go of once it has closed and its click has run.
+            cm.Closed += (s, e) => BeginInvoke((Action)cm.Dispose);
             cm.Show(list, list.PointToClient(Cursor.Position));
         }
 

@@ -43,8 +43,8 @@ namespace Matahari
                             // height.
                             SizeF sz = ev.Graphics.MeasureString(line.Length == 0 ? " " : line, font, ev.MarginBounds.Width, fmt);
                             // A line that does not fit stays queued and is printed first on the
-                            // next page.
-                            if (y + sz.Height > ev.MarginBounds.Bottom) break;
+                            // next page; one taller than a whole page is printed cut at its foot.
+                            if (y + sz.Height > ev.MarginBounds.Bottom && y > ev.MarginBounds.Top) break;
                             ev.Graphics.DrawString(line, font, Brushes.Black,
                                 new RectangleF(ev.MarginBounds.Left, y, ev.MarginBounds.Width, sz.Height), fmt);
                             // Wrapped lines advance by their measured height, and short ones by at
@@ -57,6 +57,7 @@ namespace Matahari
                         ev.HasMorePages = lines.Count > 0;
                     };
                     try { pd.Print(); } catch (Exception ex) { Dialogs.Error(this, ex.Message); }
+                    font.Dispose();
                 }
             }
         }

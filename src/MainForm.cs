@@ -513,7 +513,8 @@ namespace Matahari
 
 			var nodes = tree.Nodes.Cast<TreeNode>().SelectMany(s => s.Nodes.Cast<TreeNode>()).ToList();
 			int here = nodes.FindIndex(n => cur != null && n.Tag == cur.Info);
-			for (int step = 1; step < nodes.Count; step++) {
+			// With no group open (here is -1) every group is looked at, else every other one.
+			for (int step = 1; step <= nodes.Count - (here < 0 ? 0 : 1); step++) {
 				GroupInfo gi = nodes[(here + step + nodes.Count) % nodes.Count].Tag as GroupInfo;
 				if (gi == null || gi.Unread == 0) continue;
 				GroupStore st = GetStore(gi);
@@ -592,7 +593,7 @@ namespace Matahari
 			string text = m.Value.TrimEnd('.', ',', ';', ':', ')', ']', '>', '\'', '!', '?');
 			string url = text.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? "http://" + text : text;
 			body.Box.Select(m.Index, text.Length);
-			try { Clipboard.SetText(url); } catch { }
+			try { Clipboard.SetText(url); } catch (Exception ex) { if (copyOnly) { SetMessage(ex.Message); return; } }
 			if (copyOnly) {
 				SetMessage(string.Format(Lang.T("msg_urlcopied"), url));
 				return;

@@ -46,9 +46,9 @@ namespace Matahari {
           // The limit of 3 keeps any '|' inside the value as part of it.
           var parts = v.Split(new[]{'|'}, 3);
           if (parts.Length < 3) continue;
-          // An escaped newline is turned back into a real one here. Save writes the value
-          // unchanged.
-          var rc = new RuleCond { Value = parts[2].Replace("\\n", "\n") };
+          // An escaped newline or backslash is turned back into a real one here, as Save
+          // escapes them.
+          var rc = new RuleCond { Value = Regex.Replace(parts[2], @"\\([\\n])", m => m.Groups[1].Value == "n" ? "\n" : "\\") };
           if (Enum.TryParse(parts[0], out rc.Field) && Enum.TryParse(parts[1], out rc.Op))
             r.Conds.Add(rc);
         }
@@ -67,7 +67,7 @@ namespace Matahari {
         ini.Set(sec, "Action", r.Action.ToString()); ini.Set(sec, "Score", r.Score);
         for (int c = 0; c < r.Conds.Count; c++)
           ini.Set(sec, "Cond" + c, r.Conds[c].Field + "|" + r.Conds[c].Op + "|" +
-            r.Conds[c].Value);
+            r.Conds[c].Value.Replace("\\", "\\\\").Replace("\n", "\\n"));
       }
       ini.Save(PathName);
     }

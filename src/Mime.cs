@@ -451,10 +451,10 @@ namespace Matahari
 
         static bool NeedsEncoding(string s) => s.Any(c => c > '~' || (c < ' ' && c != '\t'));
 
-        public static string EncodeHeader(string s)
+        public static string EncodeHeader(string s, bool whole = false)
         {
             if (!NeedsEncoding(s)) return s;
-            // split into words, encode maximal runs of non-ASCII words
+            // split into words, encode maximal runs of non-ASCII words (every word when whole)
             var words = s.Split(' ');
             var outp = new List<string>();
             var run = new List<string>();
@@ -480,7 +480,7 @@ namespace Matahari
             }
             foreach (var w in words)
             {
-                if (NeedsEncoding(w)) run.Add(w);
+                if (NeedsEncoding(w) || whole) run.Add(w);
                 else if (run.Count > 0 && w.Length == 0) run.Add(w);
                 else { Flush(); outp.Add(w); }
             }
@@ -493,10 +493,11 @@ namespace Matahari
             if (string.IsNullOrWhiteSpace(name)) return email;
             string n = name.Trim();
             // An ASCII name holding specials is quoted with inner quotes escaped; a non-ASCII name
-            // is encoded instead, which needs no quoting.
-            if (!NeedsEncoding(n) && Regex.IsMatch(n, @"[()<>@,;:\\"".\[\]]"))
+            // holding them is encoded whole, so none of them stands bare.
+            bool specials = Regex.IsMatch(n, @"[()<>@,;:\\"".\[\]]");
+            if (!NeedsEncoding(n) && specials)
                 n = "\"" + n.Replace("\"", "\\\"") + "\"";
-            return EncodeHeader(n) + " <" + email + ">";
+            return EncodeHeader(n, specials) + " <" + email + ">";
         }
 
         public static string Wrap(string text, int width)

@@ -155,7 +155,7 @@ namespace Matahari {
         StoreIdentity();
         Identity ni = new Identity { Id = Cfg.NewId("id"), Label = Lang.T("new_identity"),
           FullName = curId?.FullName ?? "", Organization = curId?.Organization ?? "" };
-        ids.Add(ni); curId = ni; RefreshList();
+        ids.Add(ni); curId = ni; RefreshList(); bDel.Enabled = true;
         tLabel.Text = ni.Label; tName.Text = ni.FullName; tEmail.Text = "";
         tOrg.Text = ni.Organization; tSig.Text = "";
         tEmail.Focus();
@@ -165,7 +165,7 @@ namespace Matahari {
         ids.Remove(curId);
         curId = null;
         cIds.SelectedIndex = -1;   // evita la gestione del pannello
-        curId = ids[0]; RefreshList();
+        curId = ids[0]; RefreshList(); bDel.Enabled = false;
         tLabel.Text = curId.Label; tName.Text = curId.FullName; tEmail.Text = curId.Email;
         tOrg.Text = curId.Organization; tSig.Text = curId.Signature;
       };

@@ -101,7 +101,8 @@ public static class Outbox
     public static int QueuedCount
     {
         // -1 marks the cache stale; Touch resets it after every Save and Delete.
-        get { if (queuedCount < 0) queuedCount = Queued().Count(); return queuedCount; }
+        // Counted under the lock, so a Save or Delete cannot reset the cache in between.
+        get { lock (sync) { if (queuedCount < 0) queuedCount = Queued().Count(); return queuedCount; } }
     }
     public static int AttentionCount
     {
@@ -121,7 +122,7 @@ public static class Outbox
         lock (sync)
         {
             // The name is fixed once, so later saves of the same item overwrite its file.
-            if (it.File == null) it.File = Path.Combine(Dir, DateTime.UtcNow.Ticks.ToString("x") + ".txt");
+            if (it.File == null) it.File = Path.Combine(Dir, Cfg.UniqueTicks().ToString("x") + ".txt");
             it.Saved = DateTime.Now;
             var sb = new System.Text.StringBuilder();
             Action<string, string> H = (n, v) => sb.Append(n).Append(": ").Append(One(v)).Append("\r\n");

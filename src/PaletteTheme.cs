@@ -117,7 +117,7 @@ namespace Matahari
                 // Keeps each control's size relative to the UI font, e.g. a 10pt label under an
                 // 8.25pt form becomes about 12.1pt at a 10pt UI font.
                 c.Font = new Font(f0.FontFamily, UiFont.SizeInPoints * f0.SizeInPoints / oldUi.SizeInPoints, f0.Style);
-                if (c is ToolStrip ts) ts.ImageScalingSize = new Size(IconSize, IconSize);
+                if (c is ToolStrip ts) ts.ImageScalingSize = new Size(ToolIconSize, ToolIconSize);
             }
         }
 

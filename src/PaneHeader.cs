@@ -203,6 +203,7 @@ namespace Matahari
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
+            base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left) return;
 
             // Zoom fires on press, with no capture or release step, unlike the strip buttons.

@@ -49,8 +49,10 @@ public static class Par2
             get
             {
                 // Worked example: one ok file, one damaged file with 3 bad slices, and a missing
-                // file with 10 IFSC slices give 0 + 3 + 10 = 13.
-                return Files.Sum(f => f.Status == "ok" ? 0 : f.Status == "missing" ? f.Slices.Count
+                // file with 10 IFSC slices give 0 + 3 + 10 = 13. A missing file without IFSC
+                // slices counts its length in slices, and at least one.
+                return Files.Sum(f => f.Status == "ok" ? 0 : f.Status == "missing"
+                                       ? Math.Max(f.Slices.Count, SliceSize > 0 ? (int)Math.Max(1, (f.Length + SliceSize - 1) / SliceSize) : 1)
                                        : Math.Max(1, f.BadSlices));
             }
         }
@@ -79,9 +81,9 @@ public static class Par2
         // "movie.vol003+04.par2" gives the stem "movie". vm > 0 keeps a name that starts with
         // ".vol" intact.
         if (vm > 0) stem = stem.Substring(0, vm);
-        // This is a prefix match, so "movie2.par2" in the same folder is read along with
-        // "movie.par2".
-        List<string> sets = Directory.GetFiles(dir, "*.par2").Where(f => Path.GetFileName(f).StartsWith(stem, StringComparison.OrdinalIgnoreCase)).ToList();
+        // Only "movie.par2" and the "movie.vol..." volumes, so "movie2.par2" in the same folder is
+        // not read along with "movie.par2".
+        List<string> sets = Directory.GetFiles(dir, "*.par2").Where(f => Path.GetFileName(f).Equals(stem + ".par2", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f).StartsWith(stem + ".vol", StringComparison.OrdinalIgnoreCase)).ToList();
         if (!sets.Contains(par2Path, StringComparer.OrdinalIgnoreCase)) sets.Add(par2Path);
         // Shared by all files of the set, so the same exponent in two volumes counts once.
         HashSet<string> seenRecovery = new HashSet<string>();

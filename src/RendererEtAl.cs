@@ -137,8 +137,8 @@ namespace Matahari {
         }
         protected override void OnRenderArrow(ToolStripArrowRenderEventArgs e) {
             // Arrow colour follows the text colour rules, so it matches its item's label.
-            e.ArrowColor = e.Item.Selected && e.Item.IsOnDropDown ? P.HighlightText
-                         : e.Item.Enabled ? P.FaceText : P.GrayText;
+            e.ArrowColor = !e.Item.Enabled ? P.GrayText
+                         : e.Item.Selected && e.Item.IsOnDropDown ? P.HighlightText : P.FaceText;
             base.OnRenderArrow(e);
         }
         protected override void OnRenderLabelBackground(ToolStripItemRenderEventArgs e) {

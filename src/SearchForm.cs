@@ -229,11 +229,12 @@ namespace Matahari
                 try
                 {
                     Search(groups, p, found, () => stop,
-                        n => BeginInvoke((Action)(() =>
-                            lStatus.Text = string.Format(Lang.T("search_progress"), n))));
+                        n => Tasks.Ui(() => { if (!IsDisposed)
+                            lStatus.Text = string.Format(Lang.T("search_progress"), n); }));
                 }
                 catch (Exception ex) { err = ex.Message; }
-                BeginInvoke((Action)(() =>
+                // Posted through Tasks.Ui, which still works once this window is closed.
+                Tasks.Ui(() =>
                 {
                     if (IsDisposed) return;
                     hits = found.OrderByDescending(h => h.Date).ToList();
@@ -246,7 +247,7 @@ namespace Matahari
                         hits.Count, sw.ElapsedMilliseconds,
                         hits.Count >= MaxHits ? " " + Lang.T("search_limit") : "") + "  -  " + Lang.T("search_local");
                     if (hits.Count > 0) { grid.Focus(); grid.FocusedRow = 0; }
-                }));
+                });
             });
             worker.IsBackground = true;
             worker.Start();

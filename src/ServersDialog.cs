@@ -184,14 +184,16 @@ namespace Matahari
                     ? string.Join(" ", conn.Capabilities.Where(x => !x.Contains(":")).OrderBy(x => x)) : "-"));
                 if (ok) report.AppendLine(Lang.T("test_posting") + " " + Lang.T(conn.PostingAllowed ? "test_yes" : "test_no"));
                 try { conn.Dispose(); } catch { }
-                BeginInvoke(new Action(() =>
+                // Posted through Tasks.Ui, which still works once this dialog is closed.
+                Tasks.Ui(() =>
                 {
+                    if (IsDisposed) return;
                     UseWaitCursor = false; bTest.Enabled = true;
                     LoadSel();
                     string d;
                     lock (log) d = report + "\r\n" + Lang.T("test_log") + "\r\n" + log;
                     Dialogs.ShowText(this, Lang.T("btn_testconn") + " - " + s.Host, d, true);
-                }));
+                });
             }) { IsBackground = true };
             th.Start();
         }

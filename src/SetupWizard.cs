@@ -34,7 +34,11 @@ namespace Matahari
         void Build()
         {
             SuspendLayout();
+            // The previous page's controls are let go of, not only taken off.
+            var old = new Control[Controls.Count];
+            Controls.CopyTo(old, 0);
             Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             Text = Lang.T("wiz_title");
             page = new Panel { Location = new Point(D(10), D(10)), Size = new Size(D(W - 20), D(H - 60)) };
             Controls.Add(page);

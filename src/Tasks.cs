@@ -22,6 +22,8 @@ namespace Matahari
 		public Action OnDone;
 		public bool Interactive;
 		public volatile bool Cancelled;
+		/// <summary>The worker's CancelAll count when the job was queued.</summary>
+		internal int Epoch;
 	}
 
 	/// <summary>
@@ -35,6 +37,7 @@ namespace Matahari
 		private readonly BlockingCollection<Job> queue = new BlockingCollection<Job>();
 		private NntpConnection conn;
 		private CancellationTokenSource cts = new CancellationTokenSource();
+		private volatile int epoch;
 		public volatile Job Current;
 		public string StatusText = "";
 
@@ -71,12 +74,15 @@ namespace Matahari
 
 		public void Enqueue(Job j)
 		{
+			j.Epoch = epoch;
 			queue.Add(j);
 			Tasks.Changed();
 		}
 
 		public void CancelAll()
 		{
+			// Counted first, so a job the loop has taken but not yet started is seen as cancelled.
+			epoch++;
 			while (queue.TryTake(out _))
 			{
 			}
@@ -110,6 +116,8 @@ namespace Matahari
 				// idle longer than IdleSeconds, but at least 30, is closed.
 				if (!queue.TryTake(out var job, 2000))
 				{
+					// A worker that Tasks.Reset has let go of ends its thread.
+					if (!Tasks.All.Contains(this)) return;
 					if (conn != null && (DateTime.Now - conn.LastUsed).TotalSeconds > Math.Max(30, Server.IdleSeconds))
 					{
 						Tasks.Log(Server.Host + ": idle, disconnecting");
@@ -118,8 +126,12 @@ namespace Matahari
 					}
 					continue;
 				}
-				// Jobs flagged as cancelled while queued are discarded here without running.
-				if (job.Cancelled)
+				// The token is captured once per job, so a later cancellation reaches this job
+				// even after cts is replaced.
+				var token = cts.Token;
+				// Jobs flagged as cancelled while queued, or queued before a CancelAll, are
+				// discarded here without running.
+				if (job.Cancelled || job.Epoch != epoch)
 				{
 					Tasks.Changed();
 					continue;
@@ -127,9 +139,6 @@ namespace Matahari
 				Current = job;
 				StatusText = job.Text;
 				Tasks.Changed();
-				// The token is captured once per job, so a later cancellation reaches this job
-				// even after cts is replaced.
-				var token = cts.Token;
 				var ctx = new JobContext { Token = token, Worker = this };
 				Exception err = null;
 				// At most two attempts: the first network failure or a 400/503 reply drops the

@@ -261,7 +261,7 @@ namespace Matahari
             if (n - 1 < wanted - 2 || n - 1 > wanted + 2) { BadLines++; return; }
             byte[] outBuf = new byte[len];
             int oi = 0;
-            for (int p = 1; oi < len && p + 3 <= n; p += 4)
+            for (int p = 1; oi < len && p + 2 <= n; p += 4)
             {
                 int a = (line[p] - 32) & 63;
                 int b = (line[p + 1] - 32) & 63;

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using Matahari;
@@ -33,6 +34,29 @@ namespace Matahari.Tests
             Assert.DoesNotContain(Lang.T("restore_failed"), msg);
             Assert.Equal("index", File.ReadAllText(Path.Combine(data, "news", "s1", "g.idx")));
             Assert.Null(Backup.ApplyPendingRestore(data));
+        }
+
+        [Fact]
+        public void ARestoreThatCannotSetAFileAsideLosesNoFile()
+        {
+            string data = TestEnv.NewDataDir();
+            Cfg.Save();
+            Directory.CreateDirectory(Path.Combine(data, "news", "s1"));
+            File.WriteAllText(Path.Combine(data, "news", "s1", "g.idx"), "index");
+            string zip = Path.Combine(Path.GetTempPath(), Path.GetFileName(data) + "-aside.zip");
+            Backup.Create(data, zip, false);
+            // Matahari.ini is the first file set aside; a file already standing in its place
+            // in the aside folder stops the move.
+            for (int i = 0; i < 10; i++)
+            {
+                string aside = Path.Combine(data, Backup.SafetyPrefix + DateTime.Now.AddSeconds(i).ToString("yyyyMMdd-HHmmss"));
+                Directory.CreateDirectory(aside);
+                File.WriteAllText(Path.Combine(aside, "Matahari.ini"), "in the way");
+            }
+            Backup.ScheduleRestore(data, zip);
+            Assert.StartsWith(Lang.T("restore_failed"), Backup.ApplyPendingRestore(data));
+            Assert.True(File.Exists(Path.Combine(data, "Matahari.ini")));
+            Assert.Equal("index", File.ReadAllText(Path.Combine(data, "news", "s1", "g.idx")));
         }
 
         [Fact]

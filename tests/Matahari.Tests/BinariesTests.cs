@@ -52,6 +52,22 @@ namespace Matahari.Tests
             Assert.Equal(DlState.Completed, job.State);
             Assert.Equal(bytes, File.ReadAllBytes(job.OutPath));
             Assert.StartsWith(Path.GetFullPath(Cfg.DownloadDir), job.OutPath);
+
+            // A piece the server refuses (501 for a bad Message-ID) leaves a damaged file, not a failed job.
+            var part = nf.Segments[0];
+            var gone = Downloads.Add("gone.dat", s, gi.Name, new[] { (part.Number, part.MsgId, part.Bytes), (2, "refused", 10L) });
+            sw.Restart();
+            while ((gone.Active || gone.State == DlState.Assembling) && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(200);
+            Assert.Equal(DlState.Corrupt, gone.State);
+        }
+
+        [Fact]
+        public void AUuLineWhoseLastGroupLostItsPaddingStillDecodes()
+        {
+            var ms = new MemoryStream();
+            var d = new UUDecoder(ms, true);
+            foreach (var l in new[] { "begin 644 a.txt", "#86)C", "!80", "end" }) d.Feed(NntpConnection.Latin1.GetBytes(l));
+            Assert.Equal("abca", NntpConnection.Latin1.GetString(ms.ToArray()));
         }
 
         [Fact]
@@ -66,6 +82,10 @@ namespace Matahari.Tests
             File.WriteAllBytes(file, bytes);
             var p = Process.Start(new ProcessStartInfo("par2", "create -q -r20 -n1 data.par2 data.bin") { WorkingDirectory = dir, UseShellExecute = false });
             p.WaitForExit();
+            // Another set whose name begins with the same stem is not read along with it.
+            File.WriteAllBytes(Path.Combine(dir, "data2.bin"), new byte[5000]);
+            Process.Start(new ProcessStartInfo("par2", "create -q -r20 -n1 data2.par2 data2.bin") { WorkingDirectory = dir, UseShellExecute = false }).WaitForExit();
+            Assert.Equal("data.bin", Par2.Verify(Path.Combine(dir, "data.par2")).Files.Single().Name);
             Assert.True(Par2.Verify(Path.Combine(dir, "data.par2")).AllOk);
 
             bytes[5000] ^= 0xff;

@@ -161,6 +161,39 @@ namespace Matahari.Tests
         }
 
         [Fact]
+        public void NextUnreadBodyWithNoGroupOpenReachesTheLastGroup()
+        {
+            Configured();                    // its first server has no group, so none opens at the start
+            var s = TestEnv.Server();
+            var last = new GroupInfo { ServerId = s.Id, Name = TestEnv.Group };
+            Cfg.Groups.Add(last);
+            string id = TestEnv.PostRaw(TestEnv.Group, "Body " + Guid.NewGuid().ToString("N"), "kept");
+            var st = new GroupStore(s, last);
+            var a = new Article { MsgId = id, Refs = "", Subject = "Body", Date = DateTime.UtcNow };
+            st.Add(new[] { a });
+            using (var c = TestEnv.Connect(s)) st.WriteBody(a, c.Article(id));
+            st.Save();
+            using (var f = Open("key:B"))
+            {
+                Pump(1000);
+                Assert.Same(last, AllControls(f).OfType<TreeView>().First().SelectedNode?.Tag);
+                f.Close();
+            }
+        }
+
+        class Keyed : GridList { public void Key(Keys k) => OnKeyDown(new KeyEventArgs(k)); }
+
+        [Fact]
+        public void AShiftRangeAfterTheListShrankStaysInsideIt()
+        {
+            var g = new Keyed { RowCount = 10 };
+            g.FocusedRow = 8;
+            g.RowCount = 3;
+            g.Key(Keys.Up | Keys.Shift);
+            Assert.Equal(new[] { 1, 2 }, g.Selected);
+        }
+
+        [Fact]
         public void TheBodyIsShownAgainWhileSeveralOfItsLinesAreSelected()
         {
             var s = Configured();

@@ -33,6 +33,7 @@ namespace Matahari.Tests
             TestEnv.NewDataDir();
             var s = TestEnv.Server();
             var it = Item(s, "Hello from the outbox", "Ciao, è un test.\r\n");
+            Cfg.DefaultIdentity.FullName = "Rossi, Niccolò";
             Assert.Equal(1, Outbox.QueuedCount);
             var (outcome, err) = SendAndWait(it, s);
             Assert.Equal(PostOutcome.Posted, outcome);
@@ -44,7 +45,9 @@ namespace Matahari.Tests
                 var m = Mime.Parse(raw);
                 Assert.Equal("Hello from the outbox", m.Header("Subject"));
                 Assert.Contains("è un test", m.Text);
-                Assert.Contains("poster@test.invalid", m.Header("From"));
+                Assert.Equal("Rossi, Niccolò <poster@test.invalid>", m.Header("From"));
+                // The comma in the name stands inside the encoded word, not bare before the address.
+                Assert.DoesNotContain(",", raw.Split('\n').First(l => l.StartsWith("From:")));
             }
         }
 
