@@ -59,6 +59,14 @@ namespace Matahari.Tests
             sw.Restart();
             while ((gone.Active || gone.State == DlState.Assembling) && sw.Elapsed.TotalSeconds < 60) Thread.Sleep(200);
             Assert.Equal(DlState.Corrupt, gone.State);
+
+            // A download removed while a piece is on its way keeps no job file to come back from.
+            var big = Downloads.Add("big.dat", s, gi.Name, Enumerable.Range(1, 400).Select(i => (i, nf.Segments[i % 4].MsgId, nf.Segments[i % 4].Bytes)));
+            sw.Restart();
+            while (big.Segments.Count(x => x.State == 1) < 5 && sw.Elapsed.TotalSeconds < 30) Thread.Sleep(10);
+            Downloads.Remove(big);
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(Path.Combine(Downloads.Root, big.Id + ".job")));
         }
 
         [Fact]
