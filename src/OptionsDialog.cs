@@ -144,18 +144,19 @@ namespace Matahari {
       g.Controls.Add(tSig);
       cIds.SelectedIndexChanged += (s, e) => {
         if (cIds.SelectedIndex < 0 || cIds.SelectedIndex >= ids.Count) return;
+        // Also after New and Delete, which select the identity they leave shown themselves.
+        bDel.Enabled = cIds.SelectedIndex > 0;
         if (ReferenceEquals(ids[cIds.SelectedIndex], curId)) return;
         StoreIdentity();
         curId = ids[cIds.SelectedIndex];
         tLabel.Text = curId.Label; tName.Text = curId.FullName; tEmail.Text = curId.Email;
         tOrg.Text = curId.Organization; tSig.Text = curId.Signature;
-        bDel.Enabled = ids.IndexOf(curId) > 0;
       };
       bNew.Click += (s, e) => {
         StoreIdentity();
         Identity ni = new Identity { Id = Cfg.NewId("id"), Label = Lang.T("new_identity"),
           FullName = curId?.FullName ?? "", Organization = curId?.Organization ?? "" };
-        ids.Add(ni); curId = ni; RefreshList(); bDel.Enabled = true;
+        ids.Add(ni); curId = ni; RefreshList();
         tLabel.Text = ni.Label; tName.Text = ni.FullName; tEmail.Text = "";
         tOrg.Text = ni.Organization; tSig.Text = "";
         tEmail.Focus();
@@ -165,7 +166,7 @@ namespace Matahari {
         ids.Remove(curId);
         curId = null;
         cIds.SelectedIndex = -1;   // evita la gestione del pannello
-        curId = ids[0]; RefreshList(); bDel.Enabled = false;
+        curId = ids[0]; RefreshList();
         tLabel.Text = curId.Label; tName.Text = curId.FullName; tEmail.Text = curId.Email;
         tOrg.Text = curId.Organization; tSig.Text = curId.Signature;
       };
