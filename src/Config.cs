@@ -7,7 +7,7 @@ using System.Text;
 
 namespace Matahari
 {
-    /// <summary>INI-Datei auf UTF-8-Basis.</summary>
+    /// <summary>An INI file in UTF-8.</summary>
     public class IniFile
     {
         /// <summary>
@@ -81,7 +81,7 @@ namespace Matahari
         }
     }
 
-    /// <summary>Konfigurierter Server.</summary>
+    /// <summary>A configured server.</summary>
     public class ServerConfig
     {
         public string Id = "";
@@ -95,7 +95,7 @@ namespace Matahari
         public bool RememberPassword = true;
         public bool AllowPlainAuth;
         public string TrustedCert = "";
-        public string IdentityId = "";   // Standard-Identitaet dieses Servers; "" = Vorgabe
+        public string IdentityId = "";   // this server's own identity; "" = the default
         public int IdleSeconds = 300, TimeoutSeconds = 60, MaxConnections = 2;
         public DateTime GroupListDate = DateTime.MinValue;
 
@@ -110,7 +110,7 @@ namespace Matahari
         public ServerConfig Clone() { return (ServerConfig)MemberwiseClone(); }
     }
 
-    /// <summary>Absender.</summary>
+    /// <summary>A sender.</summary>
     public class Identity
     {
         public string Id = "";
@@ -132,9 +132,9 @@ namespace Matahari
         public string ServerId = "";
         public string Name = "";
         public int Total, Unread;
-        public int Sort = -1;         // pro Gruppe; -1 = Vorgabe
+        public int Sort = -1;         // per group; -1 = the default
         public bool SortDesc;
-        public string IdentityId = ""; // vorgegebene Identitaet dieser Gruppe
+        public string IdentityId = ""; // this group's own identity
         /// <summary>
         /// Key joins server id and group name with a slash, e.g. "s8d9.../comp.lang".
         /// </summary>
@@ -152,7 +152,7 @@ namespace Matahari
         public static List<ServerConfig> Servers = new List<ServerConfig>();
         public static List<GroupInfo> Groups = new List<GroupInfo>();
 
-        // allgemein
+        // general
         public static string Language = "";
         public static bool Dark = false;
         public static bool Classic3D = true;
@@ -188,7 +188,7 @@ namespace Matahari
         public static int CrossMax = 0;
         public static string ListFont = "Arial,9", BodyFont = "Arial,10", FixedBodyFont = "Courier New,10";
 
-        // Identitaeten. Liste[0] ist die Vorgabe.
+        // Identities. List[0] is the default.
         public static List<Identity> Identities = new List<Identity> { new Identity { Id = "default" } };
         public static string Attribution = "";
         public static int WrapAt = 72;
@@ -203,13 +203,13 @@ namespace Matahari
         public static string Organization { get { return DefaultIdentity.Organization; } set { DefaultIdentity.Organization = value ?? ""; } }
         public static string Signature { get { return DefaultIdentity.Signature; } set { DefaultIdentity.Signature = value ?? ""; } }
 
-        // Binaerbereich
+        // binaries
         public static string DownloadDir = "";
         public static string Par2Path = "";
         public static int PostPartLines = 3000, BinaryInlineKB = 256;
         public static long MaxPostMB = 200;
 
-        /// <summary>Ordner fuer geladene Binaerteile.</summary>
+        /// <summary>The folder for downloaded binaries.</summary>
         public static string DownloadFolder
         {
             get
@@ -220,8 +220,8 @@ namespace Matahari
             }
         }
 
-        /// <summary>Identitaet einer Nachricht: die der unter ihren Gruppen
-        /// erstvorgegebenen, sonst die des Servers, sonst die Vorgabe.</summary>
+        /// <summary>A message's identity: that of the first of its groups that has one, else the
+        /// server's, else the default.</summary>
         public static Identity IdentityFor(ServerConfig s, string groups = null)
         {
             // An empty id finds nothing, so an empty IdentityId on a group or server falls through
@@ -240,7 +240,7 @@ namespace Matahari
         }
         public static Identity IdentityById(string id) { return Identities.FirstOrDefault(i => i.Id == id); }
 
-        /// <summary>Jede konfigurierte Identitaet zaehlt als "ich".</summary>
+        /// <summary>Every configured identity counts as "me".</summary>
         public static bool IsMyAddress(string addr)
         {
             if (string.IsNullOrWhiteSpace(addr)) return false;
@@ -264,7 +264,7 @@ namespace Matahari
 
         public static bool IsConfigured { get { return Servers.Count > 0; } }
 
-        #region Laden / Speichern
+        #region Load / save
 
         public static void Load()
         {
@@ -418,7 +418,7 @@ namespace Matahari
             Ini.Set(N, "OfflineMarks", OfflineMarks); Ini.Set(N, "WatchRetrieve", WatchRetrieve);
             Ini.Set(N, "CrossRead", CrossRead); Ini.Set(N, "CrossMax", CrossMax);
             Ini.Set("Fonts", "List", ListFont); Ini.Set("Fonts", "Body", BodyFont); Ini.Set("Fonts", "Fixed", FixedBodyFont);
-            // nummerierte Identity-Abschnitte vor dem Schreiben loeschen
+            // the numbered Identity sections are removed before writing
             foreach (var stale in Ini.Data.Keys.Where(k => k.StartsWith("Identity") && k.Length > 8 && k.Substring(8).All(char.IsDigit)).ToList())
                 Ini.Data.Remove(stale);
             for (int n = 0; n < Identities.Count; n++)
@@ -520,7 +520,7 @@ namespace Matahari
 
         #endregion
 
-        // Fenster-Zustaende im Abschnitt [Window].
+        // Window states in the [Window] section.
         public static string GetWindowState(string key) { return Ini.Get("Window", key, ""); }
         /// <summary>
         /// The value goes through Set, so line breaks are flattened there as well.

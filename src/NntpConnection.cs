@@ -85,7 +85,7 @@ namespace Matahari
                 QueryCapabilities();
             }
 
-            // Solo MODE READER nos reporta el nivel real de publicación (200/201).
+            // Only MODE READER reports the real posting permission (200/201).
             bool needReader = !CapabilitiesKnown || !Capabilities.Contains("READER") ||
                               Capabilities.Contains("MODE-READER");
             if (needReader)

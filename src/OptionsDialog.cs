@@ -5,8 +5,8 @@ using System.Linq;
 using System.Windows.Forms;
 
 namespace Matahari {
-  // Centro impostazioni stile "Options": categorie a sinistra, pannello
-  // a destra.
+  // The "Options" settings centre: categories on the left, the page on the
+  // right.
   public class OptionsDialog : DlgBase {
     public OptionsDialog(int page) : base(Lang.T("m_options"), W, H) {
       cats = new ListBox { Location = new Point(D(10), D(10)), Size = new Size(D(130), D(324)),
@@ -46,7 +46,7 @@ namespace Matahari {
       cPurgeExit = CB(Lang.T("opt_purgeexit"), 12, 218, Cfg.PurgeOnExit, g, 370);
       cConfirmExit = CB(Lang.T("opt_confirmexit"), 12, 244, Cfg.ConfirmExit, g, 370);
 
-      // Zoom dell'interfaccia
+      // Interface zoom
       L(Lang.T("lbl_uizoom"), 12, 278, 0, g);
       string[] zl = Theme.ZoomSteps.Select(z => (z * 100f).ToString("0") + " %").ToArray();
       cZoom = CMB(160, 274, 90, zl,
@@ -91,7 +91,7 @@ namespace Matahari {
       if (cCharset.SelectedIndex < 0) cCharset.SelectedIndex = 0;
       Para(Lang.T("note_charset"), 12, 104, 370, 40, m);
 
-      // Font (famiglia + dimensione) di un gruppo con pulsante "Scegli...".
+      // The font (family + size) of a group, with a "Choose..." button.
       Label Font(string label, int y, string spec, Action<string> set) {
         L(label, 12, y + 4, 0, g);
         Label val = L(Pretty(spec), 140, y + 4, 160, g);
@@ -162,15 +162,15 @@ namespace Matahari {
         tEmail.Focus();
       };
       bDel.Click += (s, e) => {
-        if (curId == null || ids.IndexOf(curId) <= 0) return;   // quella di base resta
+        if (curId == null || ids.IndexOf(curId) <= 0) return;   // the base one stays
         ids.Remove(curId);
         curId = null;
-        cIds.SelectedIndex = -1;   // evita la gestione del pannello
+        cIds.SelectedIndex = -1;   // skips the page handling
         curId = ids[0]; RefreshList();
         tLabel.Text = curId.Label; tName.Text = curId.FullName; tEmail.Text = curId.Email;
         tOrg.Text = curId.Organization; tSig.Text = curId.Signature;
       };
-      curId = null;   // l'handler dell'indice è già agganciato
+      curId = null;   // the index handler is already hooked
       RefreshList();
       if (cIds.Items.Count > 0) { cIds.SelectedIndex = -1; cIds.SelectedIndex = 0; }
 
@@ -183,7 +183,7 @@ namespace Matahari {
       nWrap = NUM(130, 61, 55, 0, 998, Cfg.WrapAt, c);
     }
 
-    // Riprende il pannello dell'identità corrente negli oggetti.
+    // Takes the current identity's page back into the objects.
     void StoreIdentity() {
       if (curId == null) return;
       curId.Label = tLabel.Text.Trim();
@@ -243,7 +243,7 @@ namespace Matahari {
 
     protected override bool Accept() {
       StoreIdentity();
-      // validazione prima di toccare la configurazione
+      // validated before the configuration is touched
       Identity bad = ids.FirstOrDefault(i => i.Email.Length > 0 && !i.Email.Contains("@"));
       if (bad != null) {
         cats.SelectedIndex = 2; cIds.SelectedIndex = ids.IndexOf(bad);
@@ -274,7 +274,7 @@ namespace Matahari {
       Cfg.FixedFont = cFixedDefault.Checked; Cfg.ColorQuotes = cQuotes.Checked;
       Cfg.DefaultCharset = (string)cCharset.SelectedItem;
       Cfg.Identities = ids;
-      // identità di gruppo o di server non più esistenti -> base
+      // group or server identities that no longer exist -> base
       foreach (ServerConfig s in Cfg.Servers)
         if (s.IdentityId.Length > 0 && Cfg.IdentityById(s.IdentityId) == null) s.IdentityId = "";
       foreach (GroupInfo gi in Cfg.Groups)

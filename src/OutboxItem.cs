@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 
 namespace Matahari {
-  // Un messaggio nella coda di trasmissione.
+  // A message in the sending queue.
   public class OutboxItem {
     public string File;
     public string ServerId = "";
@@ -13,7 +13,7 @@ namespace Matahari {
     public string References = "";
     public string Followup = "";
     public string Body = "";
-    public bool Draft {                       // compat.: false = in coda
+    public bool Draft {                       // compat.: false = queued
       get { return State == OutState.Draft; }
       set { State = value ? OutState.Draft : OutState.Queued; }
     }
@@ -21,9 +21,9 @@ namespace Matahari {
     public string MsgId = "";
     public string IdentityId = "";
     public string Error = "";
-    // allegati "percorso|dimensione|ticks"
+    // attachments "path|size|ticks"
     public List<string> Attach = new List<string>();
-    // allegati → percorso
+    // attachments -> path
     public IEnumerable<string> AttachPaths {
       get { return Attach.Select(a => a.Split('|')[0]); }
     }
