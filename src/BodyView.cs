@@ -167,11 +167,11 @@ namespace Matahari
                     while (j < all.Count && (all[j].Item3 > 0 || (all[j].Item1.Trim().Length == 0 && j + 1 < all.Count && all[j + 1].Item3 > 0))) j++;
                     var s = all.GetRange(i, j - i);
                     int keep = Math.Max(0, Cfg.HideQuotedLines);
-                    int qqn = s.Count(delegate(Tuple<string, int, int> x) { return IsQuote(x.Item1); });
+                    int quoted = s.Count(x => IsQuote(x.Item1));
                     // A run is folded only when it has at least two more non-empty quote lines
                     // than are kept, so a notice never hides just one line. The first keep lines
                     // stay shown.
-                    if (qqn > keep + 1)
+                    if (quoted > keep + 1)
                     {
                         int k = 0;
                         for (int q = 0; q < s.Count && k < keep; q++)
@@ -179,7 +179,7 @@ namespace Matahari
                             lines.Add(Tuple.Create(s[q].Item1, s[q].Item2));
                             if (IsQuote(s[q].Item1)) k++;
                         }
-                        lines.Add(Tuple.Create(string.Format(Lang.T("body_quotehidden"), qqn - k), 6));
+                        lines.Add(Tuple.Create(string.Format(Lang.T("body_quotehidden"), quoted - k), 6));
                         // Moves past the folded run; the loop increment brings i to j.
                         i = j - 1;
                         continue;

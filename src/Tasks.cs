@@ -1,242 +1,139 @@
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 
 namespace Matahari
 {
-	public class JobContext
-	{
-		public CancellationToken Token;
-		public ServerWorker Worker;
+    /// <summary>
+    /// One ServerWorker per server and lane executes Jobs. The GUI e.g. just Post()s a task and forgets it;
+    /// status, log lines and errors go back via events on the UI thread.
+    /// </summary>
+    public static class Tasks
+    {
+        public static event Action StatusChanged;
+        public static event Action<Exception> Error;
+        public static event Action<string> LogAdded;
 
-		public void Progress(string text) => Tasks.SetStatus(Worker, text);
-		public void Ui(Action a) => Tasks.Ui(a);
-	}
+        /// <summary>
+        /// Stays null until Init runs; until then Ui() calls the action inline on the calling
+        /// thread.
+        /// </summary>
+        private static SynchronizationContext ui;
+        public static void Init(SynchronizationContext ctx) => ui = ctx;
 
-	public class Job
-	{
-		public string Text;
-		public Action<NntpConnection, JobContext> Run;
-		public Action<Exception> OnError;
-		public Action OnDone;
-		public bool Interactive;
-		public volatile bool Cancelled;
-		/// <summary>The worker's CancelAll count when the job was queued.</summary>
-		internal int Epoch;
-	}
+        public static bool Offline;
 
-	/// <summary>
-	/// One connection and one sequential worker thread per server and lane.
-	/// Connections are opened lazily and closed after an idle timeout.
-	/// </summary>
-	public class ServerWorker
-	{
-		public readonly ServerConfig Server;
-		public readonly string Lane;
-		private readonly BlockingCollection<Job> queue = new BlockingCollection<Job>();
-		private NntpConnection conn;
-		private CancellationTokenSource cts = new CancellationTokenSource();
-		private volatile int epoch;
-		public volatile Job Current;
-		public string StatusText = "";
+        /// <summary>
+        /// Executes an action on the UI thread.
+        /// </summary>
+        public static void Ui(Action a)
+        {
+            // Without a context the action runs synchronously, so its exceptions reach the caller
+            // instead of the Error event.
+            if (ui == null) { a(); return; }
+            // Posted actions run later on the UI thread; any exception is routed to Error rather
+            // than escaping the message loop.
+            ui.Post(_ => { try { a(); } catch (Exception e) { RaiseError(e); } }, null);
+        }
+        public static void RaiseError(Exception e) => Error?.Invoke(e);
 
-		/// <summary>
-		/// Cancelled queued jobs stay in the queue until taken, so they are excluded here; the
-		/// running job counts as one.
-		/// </summary>
-		public int Pending => queue.Count(j => !j.Cancelled) + (Current != null ? 1 : 0);
-		public Job[] Queued => queue.Where(j => !j.Cancelled).ToArray();
+        public static readonly List<string> LogLines = new List<string>();
+        public static void Log(string s)
+        {
+            string line = DateTime.Now.ToString("HH:mm:ss") + "  " + s;
+            // Keeps memory bounded: once the list passes 3000 lines the oldest 1000 are dropped,
+            // leaving 2001.
+            lock (LogLines) { LogLines.Add(line); if (LogLines.Count > 3000) LogLines.RemoveRange(0, 1000); }
+            // The null check skips posting when nobody listens; the handler is read again on the
+            // UI thread because it may have been removed meanwhile.
+            if (LogAdded != null) Ui(() => LogAdded?.Invoke(line));
+        }
 
-		public void CancelCurrent()
-		{
-			if (Current == null)
-				return;
-			// A fresh token source is installed before cancelling the old one, so jobs taken later
-			// get an uncancelled token.
-			var old = cts;
-			cts = new CancellationTokenSource();
-			old.Cancel();
-			// Dropping the connection also interrupts a job blocked on network I/O that does not
-			// watch the token.
-			Drop();
-			Tasks.Changed();
-		}
+        public static void Changed() { if (StatusChanged != null) Ui(() => StatusChanged?.Invoke()); }
+        public static void SetStatus(ServerWorker w, string text)
+        {
+            w.StatusText = text;
+            Changed();
+        }
 
-		public bool IsConnected => conn != null && conn.Connected;
+        public static Func<ServerConfig, string> AskPassword;
 
-		public ServerWorker(ServerConfig s, string lane)
-		{
-			Server = s;
-			Lane = lane;
-			new Thread(Loop) { IsBackground = true, Name = "nntp-" + s.Host + "-" + lane }.Start();
-		}
+        public static Func<ServerConfig, X509Certificate2, System.Net.Security.SslPolicyErrors, bool> AskTrust;
 
-		public void Enqueue(Job j)
-		{
-			j.Epoch = epoch;
-			queue.Add(j);
-			Tasks.Changed();
-		}
+        /// <summary>
+        /// One worker per server per kind of work: interactive jobs go to the 'body' lane, everything else to the 'bulk' lane.
+        /// </summary>
+        public static ServerWorker Worker(ServerConfig s, bool interactive) => Worker(s, interactive ? "body" : "bulk");
 
-		public void CancelAll()
-		{
-			// Counted first, so a job the loop has taken but not yet started is seen as cancelled.
-			epoch++;
-			while (queue.TryTake(out _))
-			{
-			}
-			var old = cts;
-			cts = new CancellationTokenSource();
-			old.Cancel();
-			if (Current != null)
-				Drop();
-			Tasks.Changed();
-		}
+        public static ServerWorker Worker(ServerConfig s, string lane)
+        {
+            // Key is server id plus lane, e.g. "7/bulk", so each server gets at most one worker
+            // per lane.
+            string key = s.Id + "/" + lane;
+            ServerWorker w;
+            // Lookup and insert share one lock so two threads can't create two workers for the
+            // same key.
+            lock (workers) if (!workers.TryGetValue(key, out w)) workers[key] = w = new ServerWorker(s, lane);
+            return w;
+        }
 
-		public void ClearQueue()
-		{
-			while (queue.TryTake(out _))
-			{
-			}
-		}
+        /// <summary>
+        /// Queues a job on an explicitly named lane.
+        /// </summary>
+        public static void Run(ServerConfig s, string lane, Job j) { Offline = false; Worker(s, lane).Enqueue(j); }
+        public static void Run(ServerConfig s, Job j)
+        {
+            // We turn Offline off as soon as somebody attempts to connect.
+            Offline = false;
+            Worker(s, j.Interactive).Enqueue(j);
+        }
+        /// <summary>
+        /// Returns a snapshot copy so callers can iterate without holding the lock while workers
+        /// are added or removed.
+        /// </summary>
+        public static IEnumerable<ServerWorker> All { get { lock (workers) return workers.Values.ToList(); } }
+        public static void CancelAll() { foreach (var w in All) w.CancelAll(); }
 
-		public void Drop()
-		{
-			var c = conn;
-			conn = null;
-			try { c?.Dispose(); } catch { }
-		}
+        /// <summary>
+        /// Logs out everywhere.
+        /// </summary>
+        public static void DisconnectAll() { foreach (var w in All) { w.CancelAll(); w.Drop(); } Changed(); }
 
-		private void Loop()
-		{
-			while (true)
-			{
-				// The two-second timeout lets the loop check idleness between jobs; a connection
-				// idle longer than IdleSeconds, but at least 30, is closed.
-				if (!queue.TryTake(out var job, 2000))
-				{
-					// A worker that Tasks.Reset has let go of ends its thread.
-					if (!Tasks.All.Contains(this)) return;
-					if (conn != null && (DateTime.Now - conn.LastUsed).TotalSeconds > Math.Max(30, Server.IdleSeconds))
-					{
-						Tasks.Log(Server.Host + ": idle, disconnecting");
-						Drop();
-						Tasks.Changed();
-					}
-					continue;
-				}
-				// The token is captured once per job, so a later cancellation reaches this job
-				// even after cts is replaced.
-				var token = cts.Token;
-				// Jobs flagged as cancelled while queued, or queued before a CancelAll, are
-				// discarded here without running.
-				if (job.Cancelled || job.Epoch != epoch)
-				{
-					Tasks.Changed();
-					continue;
-				}
-				Current = job;
-				StatusText = job.Text;
-				Tasks.Changed();
-				var ctx = new JobContext { Token = token, Worker = this };
-				Exception err = null;
-				// At most two attempts: the first network failure or a 400/503 reply drops the
-				// connection and retries on a new one.
-				for (int attempt = 0; attempt < 2; attempt++)
-				{
-					try
-					{
-						token.ThrowIfCancellationRequested();
-						EnsureConnected(token);
-						job.Run(conn, ctx);
-						err = null;
-					}
-					catch (OperationCanceledException e)
-					{
-						err = e;
-						Drop();
-					}
-					catch (NntpException e)
-					{
-						err = e;
-						// Other NNTP reply codes fall through to the break and end the job with
-						// that error.
-						if (e.Code == 400 || e.Code == 503)
-						{
-							Drop();
-							continue;
-						}
-					}
-					catch (Exception e) when (e is System.IO.IOException
-						|| e is System.Net.Sockets.SocketException
-						|| e is ObjectDisposedException
-						|| e is InvalidOperationException)
-					{
-						// A network error caused by a cancellation drops the connection is
-						// reported as a cancellation and never retried.
-						err = token.IsCancellationRequested ? (Exception)new OperationCanceledException() : e;
-						Drop();
-						if (token.IsCancellationRequested)
-							break;
-						Tasks.Log(Server.Host + ": " + e.Message + (attempt == 0 ? " (retrying)" : ""));
-						continue;
-					}
-					catch (Exception e)
-					{
-						err = e;
-					}
-					break;
-				}
-				Current = null;
-				StatusText = "";
-				if (err == null)
-				{
-					if (job.OnDone != null)
-						Tasks.Ui(job.OnDone);
-				}
-				else
-				{
-					// Cancellations are not logged and, without an OnError handler, raise no error
-					// to the user.
-					if (!(err is OperationCanceledException))
-						Tasks.Log("ERROR " + Server.Host + ": " + err.Message);
-					var e2 = err;
-					if (job.OnError != null)
-						Tasks.Ui(() => job.OnError(e2));
-					else if (!(err is OperationCanceledException))
-						Tasks.Ui(() => Tasks.RaiseError(e2));
-				}
-				Tasks.Changed();
-			}
-		}
+        // Tears down and forgets every worker of the given server.
+        public static void Reset(ServerConfig s)
+        {
+            // The prefix includes the slash so server "1" does not also match workers of server
+            // "12".
+            lock (workers)
+                foreach (var k in workers.Keys.Where(k => k.StartsWith(s.Id + "/")).ToList())
+                {
+                    var w = workers[k];
+                    w.CancelAll(); w.Drop();
+                    workers.Remove(k);
+                }
+        }
 
-		private void EnsureConnected(CancellationToken token)
-		{
-			if (conn != null && conn.Connected)
-				return;
-			Drop();
-			var s = Server;
-			var pw = s.Password;
-			// Login without a stored password asks the user; a null answer cancels the job instead
-			// of connecting without credentials.
-			if (s.Login && string.IsNullOrEmpty(pw))
-			{
-				pw = Tasks.AskPassword?.Invoke(s);
-				if (pw == null)
-					throw new OperationCanceledException();
-			}
-			Tasks.SetStatus(this, Lang.T("connecting") + " " + s.Host + "...");
-			var c = new NntpConnection
-			{
-				Log = Tasks.Log,
-				TrustCertificate = (cert, errs) => Tasks.AskTrust?.Invoke(s, cert, errs) ?? false
-			};
-			// The connect timeout is TimeoutSeconds in milliseconds, at least 10 seconds, so 0
-			// gives 10000.
-			c.Connect(s, pw, Math.Max(10, s.TimeoutSeconds) * 1000, token);
-			conn = c;
-			Tasks.Changed();
-		}
-	}
+        // The caption under the progress bar. If the bulk lane is working, that gets priority over the other one.
+        public static string CurrentText
+        {
+            get
+            {
+                // Each All call takes a fresh snapshot, so this list and the sum below may come
+                // from slightly different states.
+                var cur = All.Where(w => w.Current != null).ToList();
+                if (cur.Count == 0) return "";
+                var w = cur.FirstOrDefault(x => x.Lane == "bulk") ?? cur[0];
+                // Subtracts one for the job whose text is shown, e.g. 3 pending across workers
+                // gives "(+2)".
+                int queued = All.Sum(x => x.Pending) - 1;
+                return w.StatusText + (queued > 0 ? "  (+" + queued + ")" : "");
+            }
+        }
+        public static bool Busy => All.Any(w => w.Current != null || w.Pending > 0);
+        public static bool AnyConnected => All.Any(w => w.IsConnected);
+
+        private static readonly Dictionary<string, ServerWorker> workers = new Dictionary<string, ServerWorker>();
+    }
 }

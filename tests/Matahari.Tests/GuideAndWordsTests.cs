@@ -24,7 +24,7 @@ namespace Matahari.Tests
                 Assert.True(File.Exists(page));
                 string html = File.ReadAllText(page);
                 Assert.Contains(Program.Version, html);
-                var topics = Regex.Matches(Src("HelpForm.cs") + Src("MainForm.5.cs") + Src("MainForm.6.cs"),
+                var topics = Regex.Matches(Src("HelpForm.cs") + Src("MainForm.Menus.cs") + Src("MainForm.View.cs"),
                     @"return ""([a-z]+)"";|ShowTopic\(""([a-z]+)""\)").Cast<Match>()
                     .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Distinct().ToList();
                 Assert.Contains("start", topics);

@@ -379,14 +379,14 @@ namespace Matahari
                     {
                         if (root.Children == null || root.Is(AF.Expanded)) { Walk(root, 0, nr); continue; }
                         // collapsed: count hidden members before building the row
-                        int hidden = 0; bool hu = false, any = Pass(root);
+                        int hidden = 0; bool hiddenUnread = false, any = Pass(root);
                         // Skip(1) leaves out the root, so Hidden counts only replies that pass the
                         // filter.
-                        foreach (var d in root.Subtree().Skip(1)) if (Pass(d)) { hidden++; any = true; if (!d.Is(AF.Read)) hu = true; }
+                        foreach (var d in root.Subtree().Skip(1)) if (Pass(d)) { hidden++; any = true; if (!d.Is(AF.Read)) hiddenUnread = true; }
                         // A collapsed thread is dropped entirely when neither the root nor any
                         // reply passes the filter.
                         if (!any) continue;
-                        nr.Add(new Row { A = root, Depth = 0, Hidden = hidden, HiddenUnread = hu });
+                        nr.Add(new Row { A = root, Depth = 0, Hidden = hidden, HiddenUnread = hiddenUnread });
                     }
                 }
                 else

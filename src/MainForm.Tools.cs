@@ -387,11 +387,11 @@ namespace Matahari
                 {
                     // These are virtual-key codes for plus, minus and zero on the main keyboard
                     // and the numeric keypad.
-                    switch ((int)m.WParam)
+                    switch ((Keys)(int)m.WParam)
                     {
-                        case 107: case 187: f.ZoomStep(1); return true;             // + =
-                        case 109: case 189: f.ZoomStep(-1); return true;            // -
-                        case 48: case 96: f.SetZoom(1f); return true;               // 0
+                        case Keys.Add: case Keys.Oemplus: f.ZoomStep(1); return true;
+                        case Keys.Subtract: case Keys.OemMinus: f.ZoomStep(-1); return true;
+                        case Keys.NumPad0: case Keys.D0: f.SetZoom(1f); return true;
                     }
                 }
                 return false;

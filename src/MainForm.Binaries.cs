@@ -14,7 +14,7 @@ namespace Matahari
 {
     public partial class MainForm : Form
     {
-        #region Attachment's Magic
+        #region Printing
         /// <summary>
         ///  Print the shown post.
         /// </summary>
@@ -62,8 +62,8 @@ namespace Matahari
             }
         }
         #endregion
-        #region *** PowerPro ***
-        private void InitPro()
+        #region Downloads and attachments
+        private void InitDownloads()
         {
             Downloads.Load();
             Downloads.Changed += OnDownloadsChanged;
@@ -135,8 +135,8 @@ namespace Matahari
         {
             // The cached sets are reused only while the store's Version matches the one they were
             // built from; any change rebuilds them.
-            if (binCache.TryGetValue(st, out var c) && c.Item1 == st.Version)
-                return c.Item2;
+            if (binCache.TryGetValue(st, out var c) && c.hash == st.Version)
+                return c.sets;
             var sets = BinarySet.Build(st.Articles);
             binCache[st] = (st.Version, sets);
             return sets;
@@ -461,7 +461,7 @@ namespace Matahari
         }
         #endregion
 
-        #region *** Attachments ***
+        #region Stores and rules
 
         public void SaveStores()
         {

@@ -1,6 +1,6 @@
 /*
-    MainForm: layout, menus, toolbar, status line, window state.
-    The actual NNTP work is partial classes for each area.
+    MainForm: fields, construction, start and close, post reports, find, purge, subscriptions
+    and the status line. The other areas are partial classes of their own.
 */
 
 using System;
@@ -112,7 +112,7 @@ namespace Matahari {
             Application.AddMessageFilter(new ZoomFilter(this));
             Outbox.Changed += UpdateStatus;
             FormClosed += (s, e) => CrossPosts.Save();
-            InitPro();
+            InitDownloads();
         }
 
         private void LoadFonts() {
