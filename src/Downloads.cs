@@ -64,7 +64,7 @@ namespace Matahari
                                 if (s.State == 1 && !File.Exists(j.SegPath(s))) s.State = 0;
                         Jobs.Add(j);
                     }
-                    catch (System.Exception ex) { Tasks.Log("download list " + Path.GetFileName(file) + ": " + ex.Message); }
+                    catch (Exception ex) { Tasks.Log("download list " + Path.GetFileName(file) + ": " + ex.Message); }
                 }
                 // Work folders whose job is gone are dead weight.
                 foreach (string dir in Directory.GetDirectories(Root))
@@ -72,7 +72,7 @@ namespace Matahari
                     string d = dir;
                     // Compared case-insensitively because Windows paths are; a folder whose job
                     // file failed to load is treated as orphaned and deleted too.
-                    if (!Jobs.Any(j => j.WorkDir.Equals(d, System.StringComparison.OrdinalIgnoreCase)))
+                    if (!Jobs.Any(j => j.WorkDir.Equals(d, StringComparison.OrdinalIgnoreCase)))
                         try { Directory.Delete(d, true); } catch { }
                 }
             }
@@ -93,7 +93,7 @@ namespace Matahari
                     case "Name": j.Name = v; break;
                     case "Server": j.ServerId = v; break;
                     case "Groups": j.Groups = v; break;
-                    case "State": System.Enum.TryParse(v, out j.State); break;
+                    case "State": Enum.TryParse(v, out j.State); break;
                     case "Error": j.Error = v; break;
                     case "Out": j.OutPath = v; break;
                     case "Size": long.TryParse(v, out j.Size); break;
@@ -102,7 +102,7 @@ namespace Matahari
                     case "Crc": uint c; if (uint.TryParse(v, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out c)) j.FileCrc = c; break;
                     // Stored as DateTime ticks, for example 638000000000000000, to round-trip
                     // without any culture.
-                    case "Created": long t; if (long.TryParse(v, out t)) j.Created = new System.DateTime(t); break;
+                    case "Created": long t; if (long.TryParse(v, out t)) j.Created = new DateTime(t); break;
                     case "Force": j.Force = v == "1"; break;
                     case "Seg":
                         string[] p = v.Split('\t');
@@ -132,7 +132,7 @@ namespace Matahari
         public static void Save(DownloadJob j)
         {
             StringBuilder sb = new StringBuilder();
-            System.Action<string, object> W = (k, v) =>
+            Action<string, object> W = (k, v) =>
                 sb.Append(k).Append('=').Append(Convert.ToString(v, CultureInfo.InvariantCulture).Replace("\r", " ").Replace("\n", " ")).Append("\r\n");
             lock (sync)
             {
@@ -152,7 +152,7 @@ namespace Matahari
 
         // ------------------------------------------------------------------ control
 
-        public static DownloadJob Add(string name, ServerConfig s, string groups, IEnumerable<System.ValueTuple<int, string, long>> segs)
+        public static DownloadJob Add(string name, ServerConfig s, string groups, IEnumerable<(int, string, long)> segs)
         {
             DownloadJob j = new DownloadJob { Id = Cfg.NewId("d"), Name = Util.SanitizeReceivedName(name, "download.bin"), ServerId = s.Id, Groups = groups ?? "" };
             // Sorted by part number and de-duplicated on it, so the first entry for a number wins
@@ -166,7 +166,7 @@ namespace Matahari
             }
             // Checked before the job is listed or saved, so an empty request leaves no job file
             // behind.
-            if (j.Segments.Count == 0) throw new System.InvalidOperationException(Lang.T("err_nosegments"));
+            if (j.Segments.Count == 0) throw new InvalidOperationException(Lang.T("err_nosegments"));
             lock (sync) Jobs.Add(j);
             Save(j); Notify(); Kick();
             return j;
@@ -238,23 +238,23 @@ namespace Matahari
                     // calls never stack up pulls.
                     if (w.Current != null || w.Pending > 0) continue;
                     ServerConfig server = s;
-                    w.Enqueue(new Job { Text = Lang.T("task_download"), Run = (c, ctx) => Pull(server, c, ctx), OnError = e => { if (!(e is System.OperationCanceledException)) Tasks.Log("download: " + e.Message); } });
+                    w.Enqueue(new Job { Text = Lang.T("task_download"), Run = (c, ctx) => Pull(server, c, ctx), OnError = e => { if (!(e is OperationCanceledException)) Tasks.Log("download: " + e.Message); } });
                     Tasks.Offline = false;
                 }
             }
         }
 
         // Hand out the next pending segment of a server. Atomic.
-        static System.ValueTuple<DownloadJob, DlSegment> Take(string serverId)
+        static (DownloadJob, DlSegment) Take(string serverId)
         {
             lock (sync)
                 foreach (DownloadJob j in Jobs.Where(x => x.Active && x.ServerId == serverId))
                 {
                     DlSegment s = j.Segments.FirstOrDefault(x => x.State == 0 && !x.Busy);
                     // Busy is set under the lock, so two connections never fetch the same segment.
-                    if (s != null) { s.Busy = true; if (j.State == DlState.Queued) j.State = DlState.Running; return System.ValueTuple.Create(j, s); }
+                    if (s != null) { s.Busy = true; if (j.State == DlState.Queued) j.State = DlState.Running; return (j, s); }
                 }
-            return System.ValueTuple.Create<DownloadJob, DlSegment>(null, null);
+            return (null, null);
         }
 
         static void Pull(ServerConfig s, NntpConnection c, JobContext ctx)
@@ -309,15 +309,15 @@ namespace Matahari
             // Collect the raw body, then decode from memory.
             List<byte[]> lines = new List<byte[]>();
             long raw = 0;
-            // Counted with two bytes per line for CRLF; the body is capped at 64 MiB (64 << 20).
-            bool ok = c.Body(seg.MsgId, l => { lines.Add(l); raw += l.Length + 2; }, 64 << 20);
-            lock (recent) recent.Enqueue(System.ValueTuple.Create(System.DateTime.Now, raw));
+            // Counted with two bytes per line for CRLF; the body is capped at 64 MiB (MaxArticleBytes).
+            bool ok = c.Body(seg.MsgId, l => { lines.Add(l); raw += l.Length + 2; });
+            lock (recent) recent.Enqueue((DateTime.Now, raw));
             if (!ok) { seg.State = 2; return; }
 
             Directory.CreateDirectory(j.WorkDir);
             string path = j.SegPath(seg), partPath = path + ".tmp";
             bool good;
-            using (System.IO.FileStream fs = new System.IO.FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
+            using (FileStream fs = new FileStream(partPath, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
             {
                 // A line beginning "=yb" that is longer than seven bytes marks yEnc; otherwise the
                 // body is tried as UUencode.
@@ -399,7 +399,7 @@ namespace Matahari
                 string outPath = Util.SafePathIn(folder, j.Name, true);
                 partial = outPath + ".matahari-part";
                 byte[] buf = new byte[1 << 16];
-                using (System.IO.FileStream o = new System.IO.FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
+                using (FileStream o = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16))
                 {
                     // Pre-sizing leaves holes from missing pieces as zeros at their proper
                     // offsets.
@@ -407,14 +407,14 @@ namespace Matahari
                     foreach (DlSegment s in segs)
                     {
                         if (byBegin) o.Seek(s.Begin - 1, SeekOrigin.Begin);
-                        using (System.IO.FileStream f = new System.IO.FileStream(j.SegPath(s), FileMode.Open, FileAccess.Read))
+                        using (FileStream f = new FileStream(j.SegPath(s), FileMode.Open, FileAccess.Read))
                         {
                             // Data reaching past the declared size is cut off, for example Size
                             // 1000 and Begin 901 allow at most 100 bytes.
-                            long left = byBegin ? System.Math.Max(0, j.Size - (s.Begin - 1)) : long.MaxValue;
+                            long left = byBegin ? Math.Max(0, j.Size - (s.Begin - 1)) : long.MaxValue;
                             int r;
                             while ((r = f.Read(buf, 0, buf.Length)) > 0 && left > 0)
-                            { int n = (int)System.Math.Min(r, left); o.Write(buf, 0, n); left -= n; }
+                            { int n = (int)Math.Min(r, left); o.Write(buf, 0, n); left -= n; }
                         }
                     }
                     o.Flush(true);
@@ -426,7 +426,7 @@ namespace Matahari
                     crcBad = Crc32.ComputeFile(partial) != j.FileCrc.Value;
                 // The file gets its final name only when complete, so a crash leaves just the
                 // .matahari-part file.
-                System.IO.File.Move(partial, outPath); partial = null;
+                File.Move(partial, outPath); partial = null;
                 Util.MarkOfTheWeb(outPath, "news:" + j.Groups.Split(',').FirstOrDefault());
                 j.OutPath = outPath;
                 j.State = j.Missing > 0 ? DlState.Incomplete : (crcBad || j.Damaged > 0) ? DlState.Corrupt : DlState.Completed;
@@ -436,7 +436,7 @@ namespace Matahari
                     try { Directory.Delete(j.WorkDir, true); } catch { }   // keep them if anything is wrong
                 Tasks.Log("Download " + j.State + ": " + outPath);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 if (partial != null) try { File.Delete(partial); } catch { }
                 j.State = DlState.Failed; j.Error = e.Message; Save(j);
@@ -452,18 +452,18 @@ namespace Matahari
         }
 
         // A sliding 5-second window, updated by every transfer.
-        static readonly Queue<System.ValueTuple<System.DateTime, long>> recent = new Queue<System.ValueTuple<System.DateTime, long>>();
+        static readonly Queue<(DateTime at, long bytes)> recent = new Queue<(DateTime, long)>();
         public static double BytesPerSecond
         {
             get
             {
                 lock (recent)
                 {
-                    System.DateTime now = System.DateTime.Now.AddSeconds(-5);
-                    while (recent.Count > 0 && recent.Peek().Item1 < now) recent.Dequeue();
+                    DateTime since = DateTime.Now.AddSeconds(-5);
+                    while (recent.Count > 0 && recent.Peek().at < since) recent.Dequeue();
                     // Bytes over the last five seconds divided by 5, for example 10 MB gives 2 MB
                     // per second.
-                    return recent.Sum(x => x.Item2) / 5.0;
+                    return recent.Sum(x => x.bytes) / 5.0;
                 }
             }
         }

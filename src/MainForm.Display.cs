@@ -64,7 +64,7 @@ namespace Matahari
             if (walkingHistory || cur == null) return;
             // Re-displaying the article already at the current history position adds no entry, so
             // repeated shows of one message don't fill the history.
-            if (historyPos >= 0 && ReferenceEquals(history[historyPos].Item1, cur.Info) && history[historyPos].Item2 == a.MsgId) return;
+            if (historyPos >= 0 && ReferenceEquals(history[historyPos].g, cur.Info) && history[historyPos].id == a.MsgId) return;
             // Showing a new article after stepping back drops every forward entry beyond the
             // current position, as in a browser.
             history.RemoveRange(historyPos + 1, history.Count - historyPos - 1);

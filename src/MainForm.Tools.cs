@@ -309,9 +309,9 @@ namespace Matahari
                 foreach (string f in od.FileNames)
                     try
                     {
-                        // Files over 64 MiB (67,108,864 bytes) are counted as bad without being
-                        // read.
-                        if (new FileInfo(f).Length > 64L * 1024 * 1024) { bad++; continue; }
+                        // Files over 64 MiB (NntpConnection.MaxArticleBytes) are counted as bad
+                        // without being read.
+                        if (new FileInfo(f).Length > NntpConnection.MaxArticleBytes) { bad++; continue; }
                         if (cur.AddLocal(File.ReadAllBytes(f))) n++; else bad++;
                     }
                     catch (Exception ex) { Tasks.Log("import " + f + ": " + ex.Message); bad++; }

@@ -180,10 +180,10 @@ namespace Matahari
 				Interactive = true,
 				Text = Lang.T("task_body") + " " + st.Info.Name,
 				Run = (c, ctx) => {
-					byte[] raw = c.Article(a.MsgId, 64L * 1024 * 1024);
+					byte[] raw = c.Article(a.MsgId);
 					if (raw == null && a.Num > 0) {
 						c.Group(st.Info.Name);
-						raw = c.Article(a.Num.ToString(), 64L * 1024 * 1024);
+						raw = c.Article(a.Num.ToString());
 					}
 					ctx.Ui(() => BodyArrived(st, a, raw));
 				},
@@ -224,13 +224,13 @@ namespace Matahari
 					for (int i = 0; i < arts.Count; i++) {
 						Article a = arts[i];
 						ctx.Progress(Lang.T("task_bodies") + " " + st.Info.Name + ": " + (i + 1) + "/" + arts.Count);
-						byte[] raw = c.Article(a.MsgId, 64L * 1024 * 1024);
+						byte[] raw = c.Article(a.MsgId);
 						if (raw == null && a.Num > 0) {
 							if (!groupSelected) {
 								c.Group(st.Info.Name);
 								groupSelected = true;
 							}
-							raw = c.Article(a.Num.ToString(), 64L * 1024 * 1024);
+							raw = c.Article(a.Num.ToString());
 						}
 						ctx.Ui(() => BodyArrived(st, a, raw));
 					}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 
@@ -16,7 +17,7 @@ namespace Matahari
             public DateTime Date;
             public List<string> Groups = new List<string>();
             public List<NzbSegment> Segments = new List<NzbSegment>();
-            public string FileName { get { var n = SubjectInfo.Parse(Subject).FileName; return n.Length > 0 ? n : ""; } }
+            public string FileName { get { return SubjectInfo.Parse(Subject).FileName; } }
             public long Bytes { get { long s = 0; foreach (var q in Segments) s += q.Bytes; return s; } }
         }
         public class NzbSegment
@@ -125,7 +126,7 @@ namespace Matahari
 
         public static NzbFile FromSet(BinarySet set, string group)
         {
-            var first = System.Linq.Enumerable.FirstOrDefault(set.Segments()).Item2;
+            var first = set.Segments().FirstOrDefault().Item2;
             var f = new NzbFile();
             f.Subject = first?.Subject ?? set.FileName;
             f.Poster = first?.From ?? "";
