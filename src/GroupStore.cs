@@ -547,13 +547,13 @@ namespace Matahari
             // A body must start with a header line and hold the stored Message-ID inside the first 64 KB.
             ReadBodies(Articles, (a, raw) =>
             {
-                int i1 = raw.IndexOf('\n');
-                string h1 = i1 > 0 ? raw.Substring(0, i1) : raw;
-                bool txtOk = (h1.IndexOf(':') > 0 && !h1.StartsWith(" "));
+                int nl = raw.IndexOf('\n');
+                string firstLine = nl > 0 ? raw.Substring(0, nl) : raw;
+                bool headerOk = firstLine.IndexOf(':') > 0 && !firstLine.StartsWith(" ");
                 // Only the first 64 KB of each body is searched for the Message-ID.
                 bool idOk = raw.IndexOf(a.MsgId, 0, Math.Min(raw.Length, 64 * 1024), StringComparison.Ordinal) >= 0
                             || a.MsgId.EndsWith("@local>");
-                if (!txtOk || !idOk) bad.Add(a);
+                if (!headerOk || !idOk) bad.Add(a);
             });
             // bodies outside the file are found by the index check (offset + length beyond the file)
             long bodLen = File.Exists(bodPath) ? new FileInfo(bodPath).Length : 0;

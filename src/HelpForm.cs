@@ -182,13 +182,13 @@ namespace Matahari
                 ImageScalingSize = new Size(Theme.IconSize, Theme.IconSize),
                 Padding = new Padding(Theme.D(2), Theme.D(3), 0, Theme.D(3))
             };
-            kb("book", "help_contents", delegate
+            AddButton("book", "help_contents", delegate
             {
                 split.Panel1Collapsed = !split.Panel1Collapsed;
             }, true);
             tool.Items.Add(new ToolStripSeparator());
-            bBack = kb("left", "m_back", delegate { if (web.CanGoBack) web.GoBack(); });
-            bForward = kb("right", "m_forward", delegate { if (web.CanGoForward) web.GoForward(); });
+            bBack = AddButton("left", "m_back", delegate { if (web.CanGoBack) web.GoBack(); });
+            bForward = AddButton("right", "m_forward", delegate { if (web.CanGoForward) web.GoForward(); });
             tool.Items.Add(new ToolStripSeparator());
             tool.Items.Add(new ToolStripLabel(Lang.T("lbl_searchfor").Replace("&", "")));
             findBox = new ToolStripTextBox { AutoSize = false, Width = Theme.D(150), BorderStyle = BorderStyle.Fixed3D };
@@ -198,10 +198,10 @@ namespace Matahari
             };
             findBox.TextChanged += delegate { findRange = null; };
             tool.Items.Add(findBox);
-            kb("find", "help_findnext", Find);
+            AddButton("find", "help_findnext", Find);
             tool.Items.Add(new ToolStripSeparator());
-            kb("print", "help_print", delegate { try { web.ShowPrintDialog(); } catch { } });
-            kb(null, "help_browser", OpenInBrowser);
+            AddButton("print", "help_print", delegate { try { web.ShowPrintDialog(); } catch { } });
+            AddButton(null, "help_browser", OpenInBrowser);
             bBack.Enabled = bForward.Enabled = false;
 
             toc = new TreeView
@@ -610,7 +610,7 @@ namespace Matahari
             catch { findRange = null; }
         }
 
-        private ToolStripButton kb(string icon, string key, Action a, bool textToo = false)
+        private ToolStripButton AddButton(string icon, string key, Action a, bool textToo = false)
         {
             // The button caption and tooltip use the same translated text. A button without an
             // icon always shows its text.

@@ -55,20 +55,20 @@ namespace Matahari {
     }
 
     void BuildNavigation(Panel p) {
-      GroupBox oth = GB(Lang.T("opt_page_nav"), 0, 4, 460, 190, p);
-      cSkipRead = CB(Lang.T("opt_skipread"), 12, 22, Cfg.SkipMarksGroupRead, oth, 440);
-      cWatchSkip = CB(Lang.T("opt_watchskip"), 12, 46, Cfg.WatchIgnoreSkips, oth, 440);
-      cIgnoreSub = CB(Lang.T("opt_ignoresub"), 12, 70, Cfg.IgnoreSubthread, oth, 440);
-      cMarkOld = CB(Lang.T("opt_markold"), 12, 94, Cfg.MarkOldRead, oth, 440);
-      cOfflineMark = CB(Lang.T("opt_offlinemark"), 12, 118, Cfg.OfflineMarks, oth, 440);
-      cWatchRetrieve = CB(Lang.T("opt_watchretrieve"), 12, 142, Cfg.WatchRetrieve, oth, 440);
-      L(Lang.T("lbl_quotelines"), 12, 167, 0, oth);
-      nQuoteLines = NUM(330, 164, 50, 0, 50, Cfg.HideQuotedLines, oth);
+      GroupBox nav = GB(Lang.T("opt_page_nav"), 0, 4, 460, 190, p);
+      cSkipRead = CB(Lang.T("opt_skipread"), 12, 22, Cfg.SkipMarksGroupRead, nav, 440);
+      cWatchSkip = CB(Lang.T("opt_watchskip"), 12, 46, Cfg.WatchIgnoreSkips, nav, 440);
+      cIgnoreSub = CB(Lang.T("opt_ignoresub"), 12, 70, Cfg.IgnoreSubthread, nav, 440);
+      cMarkOld = CB(Lang.T("opt_markold"), 12, 94, Cfg.MarkOldRead, nav, 440);
+      cOfflineMark = CB(Lang.T("opt_offlinemark"), 12, 118, Cfg.OfflineMarks, nav, 440);
+      cWatchRetrieve = CB(Lang.T("opt_watchretrieve"), 12, 142, Cfg.WatchRetrieve, nav, 440);
+      L(Lang.T("lbl_quotelines"), 12, 167, 0, nav);
+      nQuoteLines = NUM(330, 164, 50, 0, 50, Cfg.HideQuotedLines, nav);
 
-      GroupBox xrp = GB(Lang.T("grp_crosspost"), 0, 200, 460, 84, p);
-      cCross = CB(Lang.T("opt_crossread"), 12, 22, Cfg.CrossRead, xrp, 440);
-      L(Lang.T("lbl_crossmax"), 12, 51, 0, xrp);
-      nCrossMax = NUM(330, 48, 50, 0, 99, Cfg.CrossMax, xrp);
+      GroupBox cross = GB(Lang.T("grp_crosspost"), 0, 200, 460, 84, p);
+      cCross = CB(Lang.T("opt_crossread"), 12, 22, Cfg.CrossRead, cross, 440);
+      L(Lang.T("lbl_crossmax"), 12, 51, 0, cross);
+      nCrossMax = NUM(330, 48, 50, 0, 99, Cfg.CrossMax, cross);
     }
 
     // ---------------- Display ----------------

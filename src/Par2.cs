@@ -218,7 +218,7 @@ public static class Par2
                 // count as bad.
                 bool eof = false;
                 foreach (var sl in fe.Slices)
-                using (MD5 m2 = MD5.Create())
+                using (MD5 sliceMd5 = MD5.Create())
                 {
                     long left = res.SliceSize;
                     while (left > 0)
@@ -228,12 +228,12 @@ public static class Par2
                         while (!eof && got < n) { int r = fs.Read(buf, got, n - got); if (r <= 0) { eof = true; break; } got += r; }
                         // The last slice may be shorter; it is padded with zeros to the full slice size.
                         Array.Clear(buf, got, n - got);
-                        m2.TransformBlock(buf, 0, n, null, 0);
+                        sliceMd5.TransformBlock(buf, 0, n, null, 0);
                         left -= n;
                     }
                     // Slices are hashed in file order, each over exactly SliceSize bytes.
-                    m2.TransformFinalBlock(buf, 0, 0);
-                    if (m2.Hash.SequenceEqual(sl.md5)) fe.GoodSlices++; else fe.BadSlices++;
+                    sliceMd5.TransformFinalBlock(buf, 0, 0);
+                    if (sliceMd5.Hash.SequenceEqual(sl.md5)) fe.GoodSlices++; else fe.BadSlices++;
                 }
             }
         }

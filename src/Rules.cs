@@ -139,19 +139,19 @@ namespace Matahari {
           break;
         default: s = ""; break;
       }
-      string v2 = c.Value ?? "";
+      string value = c.Value ?? "";
       switch (c.Op) {
-        case RuleOp.Contains: return s.IndexOf(v2, StringComparison.CurrentCultureIgnoreCase) >= 0;
-        case RuleOp.NotContains: return s.IndexOf(v2, StringComparison.CurrentCultureIgnoreCase) < 0;
+        case RuleOp.Contains: return s.IndexOf(value, StringComparison.CurrentCultureIgnoreCase) >= 0;
+        case RuleOp.NotContains: return s.IndexOf(value, StringComparison.CurrentCultureIgnoreCase) < 0;
         case RuleOp.Is:
           // An Author condition with Is also matches when the value equals the bare sender address
           // exactly, ignoring case. A rule built by address still hits when the display name
           // differs.
-          return s.Trim().Equals(v2.Trim(), StringComparison.CurrentCultureIgnoreCase) ||
+          return s.Trim().Equals(value.Trim(), StringComparison.CurrentCultureIgnoreCase) ||
             (c.Field == RuleField.Author &&
-             Mime.FromAddress(a.From).Equals(v2.Trim(), StringComparison.OrdinalIgnoreCase));
+             Mime.FromAddress(a.From).Equals(value.Trim(), StringComparison.OrdinalIgnoreCase));
         case RuleOp.StartsWith:
-          return s.TrimStart().StartsWith(v2, StringComparison.CurrentCultureIgnoreCase);
+          return s.TrimStart().StartsWith(value, StringComparison.CurrentCultureIgnoreCase);
         case RuleOp.Regex:
           // Invalid patterns and timeouts count as no match instead of ending the whole rule pass.
           try { return c.Rx.IsMatch(s); }

@@ -175,7 +175,7 @@ namespace Matahari
 					{
 						// A network error caused by a cancellation drops the connection is
 						// reported as a cancellation and never retried.
-						err = token.IsCancellationRequested ? (Exception)new OperationCanceledException() : e;
+						err = token.IsCancellationRequested ? new OperationCanceledException() : e;
 						Drop();
 						if (token.IsCancellationRequested)
 							break;
@@ -201,11 +201,10 @@ namespace Matahari
 					// to the user.
 					if (!(err is OperationCanceledException))
 						Tasks.Log("ERROR " + Server.Host + ": " + err.Message);
-					var e2 = err;
 					if (job.OnError != null)
-						Tasks.Ui(() => job.OnError(e2));
+						Tasks.Ui(() => job.OnError(err));
 					else if (!(err is OperationCanceledException))
-						Tasks.Ui(() => Tasks.RaiseError(e2));
+						Tasks.Ui(() => Tasks.RaiseError(err));
 				}
 				Tasks.Changed();
 			}
