@@ -286,8 +286,8 @@ namespace Matahari
             ColorQuotes = Ini.GetBool(G, "ColorQuotes", true);
             ConfirmExit = Ini.GetBool(G, "ConfirmExit", false);
             PurgeOnExit = Ini.GetBool(G, "PurgeOnExit", true);
-            Show = (ShowFilter)Ini.GetInt(G, "Show", 0);
-            Sort = (SortKey)Ini.GetInt(G, "Sort", 4);
+            Show = (ShowFilter)Ini.GetInt(G, "Show", (int)ShowFilter.All);
+            Sort = (SortKey)Ini.GetInt(G, "Sort", (int)SortKey.Date);
             SortDesc = Ini.GetBool(G, "SortDesc", false);
             DefaultHeaderLimit = Ini.GetInt(G, "DefaultHeaderLimit", 500);
             DefaultCharset = Ini.Get(G, "DefaultCharset", "windows-1252");
@@ -355,7 +355,7 @@ namespace Matahari
                 var s = new ServerConfig
                 {
                     Id = Ini.Get(sec, "Id", ""), Name = Ini.Get(sec, "Name", ""), Host = Ini.Get(sec, "Host", ""),
-                    Port = Ini.GetInt(sec, "Port", 119), Security = (Security)Ini.GetInt(sec, "Security", Ini.GetBool(sec, "Ssl") ? 1 : 0),
+                    Port = Ini.GetInt(sec, "Port", 119), Security = (Security)Ini.GetInt(sec, "Security", (int)(Ini.GetBool(sec, "Ssl") ? Security.Tls : Security.None)),
                     Login = Ini.GetBool(sec, "Login"),
                     User = Ini.Get(sec, "User", ""), Password = Unprotect(Ini.Get(sec, "Password", "")),
                     RememberPassword = Ini.GetBool(sec, "RememberPassword", true), TrustedCert = Ini.Get(sec, "TrustedCert", ""),
@@ -365,7 +365,7 @@ namespace Matahari
                     GroupListDate = new DateTime(Ini.GetLong(sec, "GroupListDate", 0), DateTimeKind.Utc),
                 };
                 // Numbers outside 0..2 that reached the enum cast fall back to None.
-                if ((int)s.Security < 0 || (int)s.Security > 2) s.Security = Security.None;
+                if (s.Security < Security.None || s.Security > Security.StartTls) s.Security = Security.None;
                 // This must come after Login and Security are set. Without a stored key, plain
                 // authentication is allowed only for a login over an unencrypted connection.
                 s.AllowPlainAuth = Ini.GetBool(sec, "AllowPlainAuth", s.Login && s.Security == Security.None);
