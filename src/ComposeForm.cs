@@ -195,7 +195,7 @@ namespace Matahari
         MenuStrip BuildMenu()
         {
             var m = new MenuStrip { Dock = DockStyle.Top, Font = Theme.UiFont, Padding = new Padding(D(2), D(1), 0, D(1)) };
-            var fileM = MakeMenu("m_file",
+            var file = MakeMenu("m_file",
                 MakeItem("m_sendnow", Send, Keys.N | Keys.Control),
                 MakeItem("m_sendlater", () => SaveLater(false), Keys.L | Keys.Control),
                 MakeItem("m_savedraft", () => SaveLater(true), Keys.S | Keys.Control),
@@ -227,15 +227,15 @@ namespace Matahari
                 MakeItem("m_removeattach", RemoveAttachments));
             var view = MakeMenu("m_view");
             var wrap = MakeItem("m_wordwrap", () => tBody.WordWrap = !tBody.WordWrap);
-            var fixedF = MakeItem("m_fixedfont", () =>
+            var fixedFont = MakeItem("m_fixedfont", () =>
             {
                 // Whether the fixed font is active is judged only by the font name.
                 bool fixedOn = tBody.Font.Name == Theme.Font(Cfg.FixedBodyFont, "Courier New", 10.0f).Name;
                 tBody.Font = fixedOn ? Theme.Font(Cfg.BodyFont, "Arial", 10.0f) : Theme.Font(Cfg.FixedBodyFont, "Courier New", 10.0f);
             });
-            view.DropDownItems.AddRange(new ToolStripItem[] { wrap, fixedF });
-            view.DropDownOpening += (o, e) => { wrap.Checked = tBody.WordWrap; fixedF.Checked = tBody.Font.Name == Theme.Font(Cfg.FixedBodyFont, "Courier New", 10.0f).Name; };
-            m.Items.AddRange(new ToolStripItem[] { fileM, edit, insert, view });
+            view.DropDownItems.AddRange(new ToolStripItem[] { wrap, fixedFont });
+            view.DropDownOpening += (o, e) => { wrap.Checked = tBody.WordWrap; fixedFont.Checked = tBody.Font.Name == Theme.Font(Cfg.FixedBodyFont, "Courier New", 10.0f).Name; };
+            m.Items.AddRange(new ToolStripItem[] { file, edit, insert, view });
             return m;
         }
 
@@ -296,12 +296,11 @@ namespace Matahari
             items.Add(new ToolStripSeparator());
             foreach (string lang in Spell.Languages.OrderBy(Spell.DisplayName, StringComparer.CurrentCultureIgnoreCase))
             {
-                string lg = lang;
                 items.Add(MakeCheck(Spell.DisplayName(lang) + "  (" + lang + ")", () =>
                 {
                     // A manual choice is stored in the config and turns checking on, because a
                     // language is useless while checking is off.
-                    langChosen = true; Cfg.SpellLanguage = lg; tBody.Language = lg;
+                    langChosen = true; Cfg.SpellLanguage = lang; tBody.Language = lang;
                     if (!tBody.Checking) Cfg.SpellCheck = tBody.Checking = true;
                     UpdateSpellButton();
                 }, lang.Equals(tBody.Language, StringComparison.OrdinalIgnoreCase)));

@@ -81,11 +81,11 @@ namespace Matahari
 			var lab = new Label { Text = Lang.T("lbl_findwords"), Location = new Point(D(10), D(20)), AutoSize = true };
 			tFind.Location = new Point(D(10), D(38));
 			tFind.Width = D(260);
-			Button bs = new Button { Text = Lang.T("btn_search"), Location = new Point(D(280), D(36)), Size = new Size(D(90), D(23)) };
-			Button brst = new Button { Text = Lang.T("btn_reset"), Location = new Point(D(376), D(36)), Size = new Size(D(90), D(23)) };
+			Button bSearch = new Button { Text = Lang.T("btn_search"), Location = new Point(D(280), D(36)), Size = new Size(D(90), D(23)) };
+			Button bReset = new Button { Text = Lang.T("btn_reset"), Location = new Point(D(376), D(36)), Size = new Size(D(90), D(23)) };
 			cNew.Text = Lang.T("opt_onlynew");
 			cNew.Location = new Point(D(10), D(62));
-			gs.Controls.AddRange(new Control[] { lab, tFind, bs, brst, cNew });
+			gs.Controls.AddRange(new Control[] { lab, tFind, bSearch, bReset, cNew });
 
 			bottom.Controls.AddRange(new Control[] { lblTotal, bSub, bUpd, bNew, bClose, gs });
 			bottom.Resize += delegate { bClose.Left = bottom.Width - D(83); gs.Width = bottom.Width - D(16); };
@@ -94,14 +94,14 @@ namespace Matahari
 			Controls.Add(top);
 			Controls.Add(bottom);
 			CancelButton = bClose;
-			AcceptButton = bs;
+			AcceptButton = bSearch;
 
 			bSub.Click += delegate { SubscribeSelected(); };
 			bUpd.Click += delegate { Refresh(true); };
 			bNew.Click += delegate { CheckNew(); };
 			bClose.Click += delegate { Close(); };
-			bs.Click += delegate { ApplyFilter(); };
-			brst.Click += delegate { tFind.Text = ""; cNew.Checked = false; ApplyFilter(); };
+			bSearch.Click += delegate { ApplyFilter(); };
+			bReset.Click += delegate { tFind.Text = ""; cNew.Checked = false; ApplyFilter(); };
 			cNew.CheckedChanged += delegate { ApplyFilter(); };
 			tFind.TextChanged += delegate { debounce.Stop(); debounce.Start(); };
 			debounce.Tick += delegate { debounce.Stop(); ApplyFilter(); };

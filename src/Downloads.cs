@@ -69,11 +69,10 @@ namespace Matahari
                 // Work folders whose job is gone are dead weight.
                 foreach (string dir in Directory.GetDirectories(Root))
                 {
-                    string d = dir;
                     // Compared case-insensitively because Windows paths are; a folder whose job
                     // file failed to load is treated as orphaned and deleted too.
-                    if (!Jobs.Any(j => j.WorkDir.Equals(d, StringComparison.OrdinalIgnoreCase)))
-                        try { Directory.Delete(d, true); } catch { }
+                    if (!Jobs.Any(j => j.WorkDir.Equals(dir, StringComparison.OrdinalIgnoreCase)))
+                        try { Directory.Delete(dir, true); } catch { }
                 }
             }
         }

@@ -256,14 +256,12 @@ namespace Matahari
             };
             foreach (ShowFilter f in Enum.GetValues(typeof(ShowFilter)))
             {
-                // Copy the loop variable so each Click handler holds its own filter value.
-                ShowFilter ff = f;
                 ToolStripMenuItem mi = new ToolStripMenuItem(Lang.T("show_" + f.ToString().ToLowerInvariant()))
                 {
                     Checked = Cfg.Show == f,
                     ForeColor = Theme.P.FaceText
                 };
-                mi.Click += (s, e) => SetFilter(ff);
+                mi.Click += (s, e) => SetFilter(f);
                 cm.Items.Add(mi);
             }
             // Let go of once it has closed and its click has run.

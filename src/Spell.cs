@@ -154,10 +154,7 @@ namespace Matahari
             string word = Text.Substring(e.Start, e.Length);
             var menu = new ContextMenuStrip { Renderer = Theme.Renderer };
             foreach (string s in Spell.Suggest(language, word).Take(8))
-            {
-                string w = s;
-                menu.Items.Add(w, null, (o, a) => { Select(e.Start, e.Length); SelectedText = w; Recheck(); });
-            }
+                menu.Items.Add(s, null, (o, a) => { Select(e.Start, e.Length); SelectedText = s; Recheck(); });
             if (menu.Items.Count == 0) menu.Items.Add(new ToolStripMenuItem(Lang.T("spell_nosuggest")) { Enabled = false });
             menu.Show(this, GetPositionFromCharIndex(e.Start) + new Size(0, Font.Height));
         }

@@ -7,7 +7,7 @@ using System.Threading;
 namespace Matahari
 {
     /// <summary>
-    /// One ServerWorker per server and lane executes Jobs. The GUI e.g. just Post()s a task and forgets it;
+    /// One ServerWorker per server and lane executes Jobs. The GUI e.g. just Run()s a job and forgets it;
     /// status, log lines and errors go back via events on the UI thread.
     /// </summary>
     public static class Tasks
