@@ -19,7 +19,7 @@ namespace Matahari
         CheckBox cSsl; RadioButton rNoLogin, rLogin, rYes, rNo;
         ComboBox cLang, cTheme;
 
-        public SetupWizard() : base("", 400, 400)
+        public SetupWizard() : base("", W, H)
         {
             var ex = Cfg.Servers.Count > 0 ? Cfg.Servers[0] : null;
             if (ex != null)
